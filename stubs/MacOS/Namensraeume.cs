@@ -91,25 +91,4 @@ namespace CoreGraphics
     }
 }
 
-namespace CoreMedia
-{
-    /// <summary>A time as value over timescale.</summary>
-    public readonly struct CMTime
-    {
-        public readonly long Value;
-        public readonly int TimeScale;
-        public CMTime(long wert, int skala) { Value = wert; TimeScale = skala; }
-        public double Seconds => TimeScale == 0 ? 0 : (double)Value / TimeScale;
-    }
-}
-
-namespace CoreVideo
-{
-    public enum CVPixelFormatType : uint { CV32BGRA = 0x42475241 }
-}
-
-namespace ScreenCaptureKit
-{
-    public enum SCStreamOutputType { Screen, Audio }
-}
 

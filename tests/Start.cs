@@ -1,0 +1,15 @@
+using System.Runtime.CompilerServices;
+using AppKit;
+
+namespace ElvaVik.Probe.MacHost.Tests;
+
+static class Start
+{
+    /// <summary>Two stand-in screens, and the native imports pointed at the stand-in, before any test runs.</summary>
+    [ModuleInitializer]
+    internal static void Vorher()
+    {
+        Environment.SetEnvironmentVariable("STANDIN_BILDSCHIRME", "2");
+        NSApplication.Init();
+    }
+}
