@@ -26,4 +26,4 @@ dotnet run --no-build --project stubs/Vermittlung -- "$@" > stubs/vermittlung.lo
 server=$!
 trap 'kill $server 2>/dev/null' EXIT
 for _ in $(seq 50); do curl -s -o /dev/null https://localhost:7443/__down?bytes=1 && break; sleep 0.2; done
-dotnet run --no-build --project src
+ELVAVIK_DURCHSATZPROBE=https://localhost:7443/ dotnet run --no-build --project src

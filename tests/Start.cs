@@ -10,6 +10,8 @@ static class Start
     internal static void Vorher()
     {
         Environment.SetEnvironmentVariable("STANDIN_BILDSCHIRME", "2");
+        // The host's data folder, its log and the window service's key go to a folder of the tests.
+        Environment.SetEnvironmentVariable("XDG_DATA_HOME", Directory.CreateTempSubdirectory("elvavik-tests").FullName);
         NSApplication.Init();
     }
 }

@@ -11,6 +11,7 @@ namespace Foundation
         public string Path { get; }
         internal string? Bundle { get; init; }
         public static NSUrl FromFilename(string pfad) => new(pfad);
+        public static NSUrl? FromString(string adresse) => new(adresse);
         internal static NSUrl FuerProgramm(string bundle) => new("/Applications/" + bundle + ".app") { Bundle = bundle };
         public override string ToString() => "file://" + Path;
     }
@@ -51,6 +52,16 @@ namespace AppKit
 
         /// <summary>Every bundle id counts as an installed app under /Applications.</summary>
         public NSUrl? UrlForApplication(string bundle) => string.IsNullOrWhiteSpace(bundle) ? null : NSUrl.FuerProgramm(bundle);
+
+        /// <summary>The desktop picture: a blank PNG of the screen's size, written once.</summary>
+        public NSUrl? DesktopImageUrl(NSScreen bildschirm)
+        {
+            var pfad = System.IO.Path.Combine(System.IO.Path.GetTempPath(), $"standin-schreibtisch-{(int)bildschirm.Frame.Width}x{(int)bildschirm.Frame.Height}.png");
+            if (!File.Exists(pfad))
+                new NSView(bildschirm.Frame).BitmapImageRepForCachingDisplayInRect(bildschirm.Frame)!
+                    .RepresentationUsingTypeProperties(NSBitmapImageFileType.Png, new NSDictionary())!.Save(pfad, true);
+            return NSUrl.FromFilename(pfad);
+        }
 
         public bool OpenUrl(NSUrl url)
         {

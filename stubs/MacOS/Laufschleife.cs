@@ -96,12 +96,20 @@ namespace AppKit
 
         public static bool IsMainThread => Environment.CurrentManagedThreadId == Volatile.Read(ref _hauptfaden);
 
-        /// <summary>Runs the main-thread queue on this thread until the process ends.</summary>
+        /// <summary>Runs the main-thread queue on this thread until the process ends; input lines act on it.</summary>
         public void Run()
         {
             Volatile.Write(ref _hauptfaden, Environment.CurrentManagedThreadId);
-            foreach (var aktion in Hauptschleife.GetConsumingEnumerable())
+            Eingabezeilen.Starte();
+            LaufeBis(() => false);
+        }
+
+        /// <summary>Runs the main-thread queue until the condition holds, as a modal loop does.</summary>
+        internal void LaufeBis(Func<bool> fertig)
+        {
+            while (!fertig())
             {
+                if (!Hauptschleife.TryTake(out var aktion, 100)) continue;
                 try { aktion(); }
                 catch (Exception fehler) { Console.Error.WriteLine("Hauptfaden: " + fehler); }
             }

@@ -26,3 +26,6 @@ unsigned char CGEventSourceKeyState(int state, unsigned short taste) { (void)sta
 
 /* ApplicationServices: the accessibility permission is granted. */
 unsigned char AXIsProcessTrusted(void) { return 1; }
+
+/* CoreGraphics: screen recording is permitted. */
+unsigned char CGPreflightScreenCaptureAccess(void) { return 1; }

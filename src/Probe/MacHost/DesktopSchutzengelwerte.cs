@@ -3,7 +3,7 @@ using ElvaVik.DeviceDirectory.Client;
 namespace ElvaVik.Probe.MacHost;
 
 /// <summary>Die Schutzengelkontakte, wie der Fensterdienst sie liefert.</summary>
-internal sealed record DesktopSchutzengelstand(bool Erreichbar, bool Zugeordnet, FamilienHostkontakt[] Kontakte, string? Grund);
+internal sealed record DesktopSchutzengelstand(bool Erreichbar, bool Zugeordnet, FamilienHostkontakt[] Kontakte, string? Grund = null);
 
 /// <summary>Ein Kontakt zum Einladen (E-Mail und Name) oder zum Entfernen (Id).</summary>
 internal sealed record DesktopSchutzengelwunsch(string? Email, string? Name, string? Id = null);
