@@ -12,6 +12,8 @@ static class Start
         Environment.SetEnvironmentVariable("STANDIN_BILDSCHIRME", "2");
         // The host's data folder, its log and the window service's key go to a folder of the tests.
         Environment.SetEnvironmentVariable("XDG_DATA_HOME", Directory.CreateTempSubdirectory("elvavik-tests").FullName);
+        // The throughput probe never leaves this machine in the tests.
+        Environment.SetEnvironmentVariable("ELVAVIK_DURCHSATZPROBE", "http://127.0.0.1:9/");
         NSApplication.Init();
     }
 }

@@ -5,6 +5,7 @@ using CoreGraphics;
 using ElvaVik.Desktop;
 using ElvaVik.DeviceDirectory.Client;
 using ElvaVik.Host.Windows;
+using ElvaVik.Shell.Windows;
 using Foundation;
 using QRCoder;
 
@@ -68,6 +69,8 @@ internal static class Programm
         });
         Chatfenster.Verbinde(dienst);
         dienst.Starte();
+        // The throughput is measured while no session runs.
+        _ = Durchsatzautomatik.Gemeinsam.LaufeAsync(() => Task.FromResult(!dienst.HatSitzung), CancellationToken.None);
         Startfenster();
         NSApplication.SharedApplication.Run();
     }

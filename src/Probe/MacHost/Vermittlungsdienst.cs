@@ -58,15 +58,8 @@ internal sealed partial class Vermittlungsdienst
         }
     }
 
-    /// <summary>
-    /// Builds the relay and keeps it: after a drop again, after 2 to 30 seconds. The throughput is
-    /// measured while no session runs.
-    /// </summary>
-    internal void Starte()
-    {
-        _ = Task.Run(HalteLeitungAsync);
-        _ = Durchsatzautomatik.Gemeinsam.LaufeAsync(() => Task.FromResult(!HatSitzung), CancellationToken.None);
-    }
+    /// <summary>Baut die Relay-Leitung auf und hält sie: nach einem Abbruch erneut, nach 2 bis 30 Sekunden.</summary>
+    internal void Starte() => _ = Task.Run(HalteLeitungAsync);
 
     private async Task HalteLeitungAsync()
     {
