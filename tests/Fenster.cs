@@ -96,6 +96,10 @@ public class Fenster(Dienstumgebung umgebung) : IClassFixture<Dienstumgebung>
         Assert.Equal(new DesktopSchutzengelstand(false, false, [], "nicht-erreichbar"), await DesktopMenueclient.SchutzengelAsync() with { Kontakte = [] });
     }
 
+}
+
+public class Startfenster
+{
     [Fact]
     public void DerGrosseQrSchliesstSichAufKlickEscDeaktivierungUndFokusverlust()
     {

@@ -44,10 +44,15 @@ namespace AppKit
                 case NSTextField { Bearbeitbar: true } f: text.Append($"{rand}«{f.PlaceholderString}: {f.StringValue}»{Aus(f)}\n"); return;
                 case NSTextField f when !string.IsNullOrEmpty(f.StringValue): text.Append($"{rand}{f.StringValue.TrimEnd().Replace("\n", "\n" + rand)}\n"); return;
                 case NSImageView { Image: { } bild }: text.Append($"{rand}[Bild {bild.Size.Width}×{bild.Size.Height}]\n"); return;
+                case { ToolTip: { Length: > 0 } tipp } when Klickbar(ansicht): text.Append($"{rand}<{tipp}>\n"); break;
                 case NSTextView t when t.TextStorage.Value.Length > 0: text.Append($"{rand}{t.TextStorage.Value.TrimEnd().Replace("\n", "\n" + rand)}\n"); return;
             }
             foreach (var unter in ansicht.Subviews) Zeichne(unter, text, rand);
         }
+
+        /// <summary>A plain view that handles mouse-up itself is a place to click, named by its tooltip.</summary>
+        internal static bool Klickbar(NSView ansicht)
+            => ansicht is not NSControl && ansicht.GetType().GetMethod(nameof(NSResponder.MouseUp))!.DeclaringType != typeof(NSResponder);
 
         static string Aus(NSControl c) => c.Enabled ? "" : " (gesperrt)";
 
@@ -153,6 +158,14 @@ namespace AppKit
             {
                 knopf.Window?.MakeKeyWindow();
                 Ereignis(new NSEvent { Type = NSEventType.LeftMouseUp, Window = knopf.Window }, () => knopf.PerformClick(knopf));
+                return true;
+            }
+            if (Finde<NSView>(v => v.ToolTip == titel && Bildschirm.Klickbar(v)) is { } flaeche)
+            {
+                var e = new NSEvent { Type = NSEventType.LeftMouseDown, Window = flaeche.Window };
+                Ereignis(e, () => flaeche.MouseDown(e));
+                var hoch = new NSEvent { Type = NSEventType.LeftMouseUp, Window = flaeche.Window };
+                Ereignis(hoch, () => flaeche.MouseUp(hoch));
                 return true;
             }
             var punkt = Punkt(NSStatusBar.Symbol?.Menu, titel) ?? Punkt(NSApplication.SharedApplication.MainMenu, titel);

@@ -67,6 +67,8 @@ internal static class Programm
         {
             if (Kennungsfenster?.IsVisible == true) Startfenster();
         });
+        Sitzungsschild.Verbinde(dienst);
+        dienst.Sitzungsstand += Sitzungsschild.Zeige;
         Chatfenster.Verbinde(dienst);
         dienst.Starte();
         // The throughput is measured while no session runs.

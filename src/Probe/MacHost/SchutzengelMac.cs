@@ -33,7 +33,7 @@ internal static class SchutzengelMac
         const ulong maske = (1UL << (int)NSEventType.LeftMouseUp) | (1UL << (int)NSEventType.KeyDown) | (1UL << (int)NSEventType.KeyUp);
         _global = NSEvent.AddGlobalMonitorForEventsMatchingMask((NSEventMask)maske, Taste);
         _lokal = NSEvent.AddLocalMonitorForEventsMatchingMask((NSEventMask)maske, e => { Taste(e); return e; });
-        _takt = NSTimer.CreateRepeatingTimer(0.4, _ => _ = PruefeAsync());
+        _takt = NSTimer.CreateRepeatingTimer(0.4, _ => PruefeAsync());
         _halteTakt = NSTimer.CreateRepeatingTimer(0.05, _ => Halte());
         NSRunLoop.Main.AddTimer(_takt, NSRunLoopMode.Common);
         NSRunLoop.Main.AddTimer(_halteTakt, NSRunLoopMode.Common);

@@ -47,6 +47,24 @@ internal sealed partial class Vermittlungsdienst
     private long _ablagezaehler = -1;
     private Timer? _ablagetakt;
 
+    private DesktopFamilienalarm? _familienalarm;
+
+    /// <summary>Der Schutzengel der laufenden Sitzung; er sperrt über <see cref="Bildschutz"/>.</summary>
+    internal DesktopSchutz Schutz { get; } = new();
+
+    /// <summary>Reports the session with its viewers' accounts to the family; the mail state, or "fehler".</summary>
+    internal Task<string> AlarmiereSchutzengelAsync(string kennung)
+        => (_familienalarm ??= new DesktopFamilienalarm(_vermittlung, _identitaet.ShortId, () => _identitaet.Schluessel, Familiensitzung,
+            k => TrenneAlleAsync(k, vomBesitzer: true, trenneSessions: true))).MeldeAsync(Familiensitzung() is { } s && s.Kennung == kennung
+                ? s : new Familienalarmsitzung(kennung, []), false);
+
+    private Familienalarmsitzung? Familiensitzung()
+    {
+        lock (_sperre)
+            return _sitzung is null ? null
+                : new Familienalarmsitzung(_sitzung, _verbunden.Values.Select(v => v.Wer.Konto ?? "").ToArray());
+    }
+
     private Widerrufsliste Widerruf => _widerruf ??= new Widerrufsliste(Path.Combine(_datenordner, "widerrufe.json"));
 
     internal event Action<string>? ChatEmpfangen;
@@ -267,7 +285,11 @@ internal sealed partial class Vermittlungsdienst
         }
         Melde($"{wer.Name} zugelassen: {rechte.AlsText()}");
         await SendeAn(wer.Id, new { kind = "zugelassen", sitzung = _sitzung, rechte = rechte.AlsText() });
-        if (neu) await BeginneSitzungAsync();
+        if (neu)
+        {
+            Schutz.Sitzung(_sitzung!);
+            await BeginneSitzungAsync();
+        }
         else _wahl?.Aufnahme?.FordereSchluesselbild();
         Sitzungsstand?.Invoke(AktuellerSchildstand);
         if (Einstellungen.Stand.Diagnose)
@@ -332,6 +354,7 @@ internal sealed partial class Vermittlungsdienst
     private async Task BeendeSitzungAsync()
     {
         lock (_sperre) { _sitzung = null; _neustart = false; }
+        Schutz.Sitzung("");
         _ablagetakt?.Dispose();
         if (_wahl is { } wahl) await wahl.StoppeAsync();
         _wahl = null;
