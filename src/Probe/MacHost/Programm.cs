@@ -70,6 +70,7 @@ internal static class Programm
         Sitzungsschild.Verbinde(dienst);
         dienst.Sitzungsstand += Sitzungsschild.Zeige;
         Chatfenster.Verbinde(dienst);
+        Aktualisierer.Starte(dienst, vermittlung, Vermittlungsdienst.Melde);
         dienst.Starte();
         // The throughput is measured while no session runs.
         _ = Durchsatzautomatik.Gemeinsam.LaufeAsync(() => Task.FromResult(!dienst.HatSitzung), CancellationToken.None);

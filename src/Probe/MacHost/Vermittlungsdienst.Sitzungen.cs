@@ -434,6 +434,8 @@ internal sealed partial class Vermittlungsdienst
             case Hostmenue.IdKontenFreigeben:
                 foreach (var e in Widerruf.Gesperrte()) Widerruf.HebeAuf(e.ViewerId);
                 return true;
+            case Hostmenue.IdAktualisierung:
+                return await SucheAktualisierungAsync(meldung);
         }
         return false;
     }

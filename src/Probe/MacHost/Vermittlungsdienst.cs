@@ -159,6 +159,28 @@ internal sealed partial class Vermittlungsdienst
         finally { _senden.Release(); }
     }
 
+    private int _sucht;
+
+    /// <summary>Fragt die Vermittlung sofort nach einer neueren Fassung und meldet das Ergebnis; eine Suche zur Zeit.</summary>
+    private async Task<bool> SucheAktualisierungAsync(Action<string> meldung)
+    {
+        if (Interlocked.Exchange(ref _sucht, 1) != 0) return true;
+        var eigene = typeof(Vermittlungsdienst).Assembly.GetName().Version ?? new Version(0, 0, 0);
+        try
+        {
+            var angebot = await Kern.Desktopangebot.HoleAsync(_vermittlung, $"host-mac-{Kern.Desktopangebot.Architektur("dmg")}-dmg", eigene);
+            meldung(angebot is null ? Hostsprache.Text("H.Aktualisierung.Aktuell", eigene.ToString(3))
+                : Hostsprache.Text("H.Aktualisierung.Neu", angebot.Fassung.ToString(3)));
+        }
+        catch (Exception fehler) when (fehler is HttpRequestException or TaskCanceledException or JsonException)
+        {
+            Melde("Suche nach Aktualisierungen: " + fehler.Message);
+            meldung(Hostsprache.Text("H.Aktualisierung.Fehler", fehler.Message));
+        }
+        finally { Interlocked.Exchange(ref _sucht, 0); }
+        return true;
+    }
+
     /// <summary>Der Stand für das Tray-Menü.</summary>
     internal Menuezustand Menuestand() => new()
     {
@@ -167,6 +189,8 @@ internal sealed partial class Vermittlungsdienst
         Getrennte = Getrennte(),
         GesperrteKonten = Widerruf.Gesperrte().Count,
         AustauschordnerVorhanden = true,
+        AktualisierungMoeglich = true,
+        SucheLaeuft = Volatile.Read(ref _sucht) != 0,
         Fassung = typeof(Vermittlungsdienst).Assembly.GetName().Version?.ToString(3) ?? "?",
     };
 }
