@@ -11,10 +11,7 @@ public class Aktualisierung
     /// <summary>A mediation server on this machine that offers one file under one key.</summary>
     static string Server(string sha256)
     {
-        var port = new System.Net.Sockets.TcpListener(IPAddress.Loopback, 0);
-        port.Start();
-        var adresse = $"http://127.0.0.1:{((IPEndPoint)port.LocalEndpoint).Port}/";
-        port.Stop();
+        var adresse = Start.FreieAdresse();
         var hoerer = new HttpListener();
         hoerer.Prefixes.Add(adresse);
         hoerer.Start();

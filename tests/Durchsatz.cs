@@ -11,10 +11,7 @@ public sealed class Geschwindigkeitsserver : IDisposable
 
     public Geschwindigkeitsserver()
     {
-        var port = new System.Net.Sockets.TcpListener(IPAddress.Loopback, 0);
-        port.Start();
-        Adresse = $"http://127.0.0.1:{((IPEndPoint)port.LocalEndpoint).Port}/";
-        port.Stop();
+        Adresse = Start.FreieAdresse();
         _hoerer.Prefixes.Add(Adresse);
         _hoerer.Start();
         _ = Task.Run(async () =>

@@ -33,10 +33,7 @@ sealed class Relais : IAsyncDisposable
 
     public Relais(string? einstellungen = null)
     {
-        var port = new System.Net.Sockets.TcpListener(IPAddress.Loopback, 0);
-        port.Start();
-        var adresse = $"http://127.0.0.1:{((IPEndPoint)port.LocalEndpoint).Port}/";
-        port.Stop();
+        var adresse = Start.FreieAdresse();
         _hoerer.Prefixes.Add(adresse);
         _hoerer.Start();
         _ = Task.Run(async () =>

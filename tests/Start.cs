@@ -5,6 +5,16 @@ namespace ElvaVik.Probe.MacHost.Tests;
 
 static class Start
 {
+    /// <summary>An address on this machine with a port that is free right now.</summary>
+    internal static string FreieAdresse()
+    {
+        var port = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+        port.Start();
+        var adresse = $"http://127.0.0.1:{((System.Net.IPEndPoint)port.LocalEndpoint).Port}/";
+        port.Stop();
+        return adresse;
+    }
+
     /// <summary>Two stand-in screens, and the native imports pointed at the stand-in, before any test runs.</summary>
     [ModuleInitializer]
     internal static void Vorher()
