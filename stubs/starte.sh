@@ -21,7 +21,8 @@ if [ "$1" = server ]; then
     shift
     exec dotnet run --project stubs/Vermittlung -- "$@"
 fi
-dotnet build -v q stubs/Vermittlung src >/dev/null
+dotnet build -v q stubs/Vermittlung >/dev/null
+dotnet build -v q src >/dev/null
 dotnet run --no-build --project stubs/Vermittlung -- "$@" > stubs/vermittlung.log 2>&1 &
 server=$!
 trap 'kill $server 2>/dev/null' EXIT
