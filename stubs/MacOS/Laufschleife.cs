@@ -12,11 +12,10 @@ namespace Foundation
         static long _naechster;
         static readonly ConcurrentDictionary<nint, WeakReference<NSObject>> Alle = new();
         readonly nint _handle;
-        public NSObject()
-        {
-            _handle = (nint)Interlocked.Increment(ref _naechster);
-            Alle[_handle] = new WeakReference<NSObject>(this);
-        }
+        public NSObject() { _handle = (nint)Interlocked.Increment(ref _naechster); }
+
+        /// <summary>Objects that the program may look up by handle (collections) register themselves.</summary>
+        protected void Merke() => Alle[_handle] = new WeakReference<NSObject>(this);
         public nint Handle => _handle;
         internal static NSObject? Finde(nint handle)
             => Alle.TryGetValue(handle, out var r) && r.TryGetTarget(out var o) ? o : null;

@@ -25,7 +25,7 @@ namespace Foundation
     public class NSArray : NSObject
     {
         readonly NSObject[] _werte;
-        public NSArray(params NSObject[] werte) { _werte = werte; }
+        public NSArray(params NSObject[] werte) { _werte = werte; Merke(); }
         public nuint Count => (nuint)_werte.Length;
         public nint ValueAt(nuint i) => _werte[i].Handle;
     }
@@ -33,7 +33,7 @@ namespace Foundation
     public class NSDictionary : NSObject
     {
         readonly Dictionary<string, NSObject> _werte = new();
-        public NSDictionary() { }
+        public NSDictionary() { Merke(); }
         public NSObject? this[string schluessel]
         {
             get => _werte.GetValueOrDefault(schluessel);
