@@ -429,7 +429,7 @@ internal sealed partial class Vermittlungsdienst
         switch (id)
         {
             case Hostmenue.IdWiederZulassen:
-                foreach (var e in Widerruf.Alle().Where(e => Widerruf.GesperrtBis(e.ViewerId, e.Schluessel ?? "") is null)) Widerruf.HebeAuf(e.ViewerId);
+                foreach (var e in Widerrufene()) Widerruf.HebeAuf(e.ViewerId);
                 return true;
             case Hostmenue.IdKontenFreigeben:
                 foreach (var e in Widerruf.Gesperrte()) Widerruf.HebeAuf(e.ViewerId);
@@ -453,9 +453,10 @@ internal sealed partial class Vermittlungsdienst
             return _freigaben.Where(f => f.Bis > DateTime.UtcNow).Select(f => new Menuefreigabe(f.Betrachter, f.Name, f.Bis)).ToArray();
     }
 
-    /// <summary>Names of the revoked viewers that are not blocked.</summary>
-    private IReadOnlyList<string> Getrennte()
-        => Widerruf.Alle().Where(e => Widerruf.GesperrtBis(e.ViewerId, e.Schluessel ?? "") is null).Select(e => e.Name ?? e.ViewerId).ToArray();
+    /// <summary>The revoked viewers that are not blocked; the list hands out the same entries from both calls.</summary>
+    private IEnumerable<Widerrufsliste.Eintrag> Widerrufene() => Widerruf.Alle().Except(Widerruf.Gesperrte());
+
+    private IReadOnlyList<string> Getrennte() => Widerrufene().Select(e => e.Name ?? e.ViewerId).ToArray();
 
     /// <summary>
     /// While the setting is on, each viewer gets the desktop picture once; the menu calls this
