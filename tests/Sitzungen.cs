@@ -126,6 +126,49 @@ public class Sitzungen
     }
 
     [Fact]
+    public async Task MausUndTastaturLandenImBildDesBetrachtersNurMitRechtUndOhneSperre()
+    {
+        var vorher = Console.Out;
+        var ausgabe = new StringWriter();
+        Console.SetOut(TextWriter.Synchronized(ausgabe));
+        try
+        {
+            await using var relais = new Relais();
+            await relais.AnfrageAsync("b1");
+            relais.Naechste("zugelassen");
+            async Task Gepostet(object nachricht, string zeile)
+            {
+                await relais.SendeAsync(nachricht);
+                await Relais.Bis(() => ausgabe.ToString().Contains("Gepostet: " + zeile + ", Quelle 86042526962255"));
+            }
+            // The same picture point on screen 0, on screen 1 (to its right) and in the joint picture (half size).
+            await Gepostet(new { kind = "move", von = "b1", x = 100, y = 50 }, "MouseMoved bei 100,50");
+            await relais.SendeAsync(new { kind = "bildschirm", von = "b1", nummer = 1 });
+            await Gepostet(new { kind = "move", von = "b1", x = 100, y = 50 }, "MouseMoved bei 2020,50");
+            await relais.SendeAsync(new { kind = "bildschirm", von = "b1", nummer = 99 });
+            await Gepostet(new { kind = "move", von = "b1", x = 100, y = 50 }, "MouseMoved bei 200,100");
+            await Gepostet(new { kind = "button", von = "b1", knopf = "links", unten = true }, "LeftMouseDown bei 200,100");
+            await Gepostet(new { kind = "move", von = "b1", x = 101, y = 50 }, "LeftMouseDragged bei 202,100");
+            await Gepostet(new { kind = "wheel", von = "b1", schritte = -2 }, "ScrollWheel Rad -2");
+            await Gepostet(new { kind = "char", von = "b1", text = "é" }, "KeyUp Taste 0 \"é\"");
+
+            // While a bank window locks the screen, input is dropped (the clipboard's refusal marks when it was handled).
+            relais.Dienst.Schutz.Befund(relais.Dienst.AktuellerSchildstand!.Kennung, [BankfensterErkennung.Kennung("7", "Sparkasse")], true, true, "bankfenster");
+            await relais.SendeAsync(new { kind = "key", von = "b1", code = 36, unten = true });
+            await relais.SendeAsync(new { kind = "clip-get", von = "b1" });
+            Assert.Equal("clip-get", (string?)relais.Naechste("verweigert")["art"]);
+            relais.Dienst.Schutz.Befund(relais.Dienst.AktuellerSchildstand!.Kennung, [], true, true, "bankfenster");
+            await Gepostet(new { kind = "key", von = "b1", code = 53, unten = true }, "KeyDown Taste 53");
+            Assert.DoesNotContain("Taste 36", ausgabe.ToString());
+
+            await relais.Dienst.KlickeAsync("rechte.b1.eingabe", _ => { });
+            await relais.SendeAsync(new { kind = "move", von = "b1", x = 1, y = 1 });
+            Assert.Equal("move", (string?)relais.Naechste("verweigert")["art"]);
+        }
+        finally { Console.SetOut(vorher); }
+    }
+
+    [Fact]
     public async Task DerBesitzerTrenntUndWiderruftBisZurWiederzulassung()
     {
         await using var relais = new Relais();

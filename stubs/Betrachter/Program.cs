@@ -134,6 +134,13 @@ while ((zeile = Console.ReadLine()) is not null)
         case "bildschirm": await Sende(new { kind = "bildschirm", nummer = int.Parse(rest) }); break;
         case "schluesselbild": await Sende(new { kind = "schluesselbild" }); break;
         case "neustart": await Sende(new { kind = "neustart" }); break;
+        // Mouse and keyboard: a point in the received picture's pixels, a button down or up, wheel steps,
+        // a Mac key code down or up, text.
+        case "zeiger" when rest.Split(' ') is [var x, var y]: await Sende(new { kind = "move", x = double.Parse(x), y = double.Parse(y) }); break;
+        case "maustaste" when rest.Split(' ') is [var knopf, var stellung]: await Sende(new { kind = "button", knopf, unten = stellung == "runter" }); break;
+        case "rad": await Sende(new { kind = "wheel", schritte = int.Parse(rest) }); break;
+        case "taste" when rest.Split(' ') is [var code, var stellung]: await Sende(new { kind = "key", code = int.Parse(code), unten = stellung == "runter" }); break;
+        case "schreibe": await Sende(new { kind = "char", text = rest }); break;
         case "ende":
             await Sende(new { kind = "ende" });
             await socket.CloseOutputAsync(WebSocketCloseStatus.NormalClosure, "ende", default);

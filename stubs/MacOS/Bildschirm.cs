@@ -150,6 +150,48 @@ namespace AppKit
             }
         }
 
+        /// <summary>
+        /// A posted event is printed in one line (kind, point or key, the button it hit, its source tag) and
+        /// reaches the app's monitors: keys then go to the key window; a left button goes to the enabled
+        /// button under its point in the topmost visible window there.
+        /// </summary>
+        internal static void Liefere(CGEvent cg)
+        {
+            var art = cg.Art switch
+            {
+                CGEventType.KeyDown => NSEventType.KeyDown, CGEventType.KeyUp => NSEventType.KeyUp,
+                CGEventType.LeftMouseDown => NSEventType.LeftMouseDown, CGEventType.LeftMouseUp => NSEventType.LeftMouseUp,
+                _ => (NSEventType?)null,
+            };
+            NSButton? knopf = null;
+            if (art is NSEventType.LeftMouseDown or NSEventType.LeftMouseUp)
+            {
+                // AppKit's screen points have their origin at the bottom left of the main screen.
+                var ort = new CGPoint(cg.Ort.X, (NSScreen.MainScreen?.Frame.Height ?? 1080) - cg.Ort.Y);
+                NSWindow[] fenster;
+                lock (NSWindow.Alle) fenster = [.. NSWindow.Alle.Where(f => f.IsVisible).Reverse().OrderByDescending(f => f.Level)];
+                if (fenster.FirstOrDefault(f => f.Frame.Contains(ort)) is { } oben)
+                    knopf = Suche<NSButton>(oben.ContentView, k => k.Enabled && oben.ConvertRectToScreen(k.ConvertRectToView(k.Bounds, null)).Contains(ort));
+            }
+            var was = cg.Art switch
+            {
+                CGEventType.KeyDown or CGEventType.KeyUp => $"Taste {cg.Taste}" + (cg.Zeichen is { } z ? $" \"{z}\"" : ""),
+                CGEventType.ScrollWheel => $"Rad {string.Join(",", cg.Rad)}",
+                _ => $"bei {cg.Ort.X},{cg.Ort.Y}" + (knopf is null ? "" : $" auf [{knopf.Title}]"),
+            };
+            Bildschirm.Schreibe($"Gepostet: {cg.Art} {was}, Quelle {cg.GetLongValueField(CGEventField.EventSourceUserData)}");
+            if (art is not { } typ) return;
+            var e = new NSEvent { Type = typ, KeyCode = cg.Taste, CharactersIgnoringModifiers = cg.Zeichen, Gepostet = cg,
+                Window = knopf?.Window ?? (typ is NSEventType.KeyDown or NSEventType.KeyUp ? NSWindow.Schluesselfenster : null) };
+            Sende(e, () =>
+            {
+                if (typ == NSEventType.KeyDown) e.Window?.KeyDown(e);
+                else if (typ == NSEventType.KeyUp) e.Window?.KeyUp(e);
+                else if (typ == NSEventType.LeftMouseDown) knopf?.MouseDown(e);
+                else knopf?.MouseUp(e);
+            });
+        }
+
         /// <summary>A running alert first, then the windows front to back, then the status menu, then the app menu.</summary>
         static bool Klicke(string titel)
         {

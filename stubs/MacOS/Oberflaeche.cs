@@ -37,11 +37,34 @@ namespace CoreGraphics
     public enum CGLineCap { Butt, Round, Square }
     public enum CGLineJoin { Miter, Round, Bevel }
     public enum CGEventField { EventSourceUserData = 42 }
+    public enum CGEventType { LeftMouseDown, LeftMouseUp, RightMouseDown, RightMouseUp, MouseMoved, LeftMouseDragged, RightMouseDragged, KeyDown, KeyUp, ScrollWheel }
+    public enum CGMouseButton { Left, Right }
+    public enum CGEventTapLocation { HID }
+    public enum CGScrollEventUnit { Line }
+    public sealed class CGEventSource;
 
-    /// <summary>The event behind an NSEvent; events made by this machine's input lines carry no source tag.</summary>
-    public sealed class CGEvent(long quelle) : NSObject
+    /// <summary>
+    /// The event behind an NSEvent; events made by this machine's input lines carry no source tag. One the
+    /// program posts is printed and then delivered (see Eingabezeilen.Liefere).
+    /// </summary>
+    public sealed class CGEvent : NSObject
     {
-        public long GetLongValueField(CGEventField feld) => feld == CGEventField.EventSourceUserData ? quelle : 0;
+        readonly Dictionary<CGEventField, long> _felder = [];
+        internal CGEvent() { }
+        public CGEvent(CGEventSource? quelle, CGEventType art, CGPoint ort, CGMouseButton knopf) { Art = art; Ort = ort; }
+        public CGEvent(CGEventSource? quelle, ushort taste, bool unten) { Art = unten ? CGEventType.KeyDown : CGEventType.KeyUp; Taste = taste; }
+        public CGEvent(CGEventSource? quelle, CGScrollEventUnit einheit, params int[] rad) { Art = CGEventType.ScrollWheel; Rad = rad; }
+        internal CGEventType Art { get; }
+        /// <summary>A global point, its origin at the top left of the main screen.</summary>
+        internal CGPoint Ort { get; }
+        internal ushort Taste { get; }
+        internal int[] Rad { get; } = [];
+        internal string? Zeichen { get; private set; }
+        public long GetLongValueField(CGEventField feld) => _felder.GetValueOrDefault(feld);
+        public void SetValueField(CGEventField feld, long wert) => _felder[feld] = wert;
+        public void SetUnicodeString(string text) => Zeichen = text;
+
+        public static void Post(CGEvent e, CGEventTapLocation ort) => AppKit.NSApplication.Hauptschleife.Add(() => AppKit.Eingabezeilen.Liefere(e));
     }
 
     /// <summary>Paths and drawing calls are accepted and dropped: nothing is drawn.</summary>
@@ -618,7 +641,9 @@ namespace AppKit
         public static CGPoint CurrentMouseLocation { get; internal set; }
         public static nuint CurrentPressedMouseButtons { get; internal set; }
 
-        public CGEvent GetCGEventObject() => new(0);
+        /// <summary>The posted event this one carries; a local one has its own, untagged.</summary>
+        internal CGEvent? Gepostet { get; init; }
+        public CGEvent GetCGEventObject() => Gepostet ?? new();
 
         public static NSEvent KeyEvent(NSEventType art, CGPoint ort, NSEventModifierMask tasten, double zeit, nint fenster,
             NSGraphicsContext? kontext, string zeichen, string ohneTasten, bool wiederholt, ushort taste)

@@ -44,6 +44,7 @@ internal sealed partial class Vermittlungsdienst
     private Wachhalten? _wach;
     private DesktopAufnahmewahl? _wahl;
     private DesktopBildschutz? _bildschutz;
+    private readonly Ferneingabe _eingabe = new();
     private long _ablagezaehler = -1;
     private Timer? _ablagetakt;
 
@@ -145,6 +146,10 @@ internal sealed partial class Vermittlungsdienst
                 var gesetzt = await Plattform.AblageSetzenAsync(Text(w, "text") ?? "", () => !Bildschutz.Gesperrt);
                 if (gesetzt is { } zaehler) Interlocked.Exchange(ref _ablagezaehler, zaehler);
                 await SendeAn(von, new { kind = "clip-gesetzt", ok = gesetzt is not null });
+                return;
+            case "move" or "button" or "wheel" or "key" or "char":
+                // While the screen is protected, input is dropped.
+                if (!Bildschutz.Gesperrt) _eingabe.Fuehre(art, w);
                 return;
             case "aktion":
                 var name = Text(w, "name") ?? "";
@@ -306,7 +311,7 @@ internal sealed partial class Vermittlungsdienst
         _bildschutz = new DesktopBildschutz(() => Bildschutz.Generation);
         _wahl = new DesktopAufnahmewahl(
             (n, ausgabe) => Aufnahme.StarteDesktopAsync(n, ausgabe, () => Bildschutz.Generation, Melde),
-            _ => { },
+            _eingabe.Uebernimm,
             (bytes, schluessel, generation) =>
             {
                 if (_bildschutz?.Markiere(new EncodedFrame(bytes, schluessel), generation) is { } bild)

@@ -119,7 +119,7 @@ internal sealed partial class Vermittlungsdienst
         }
     }
 
-    private static string? Text(JsonElement w, string name)
+    internal static string? Text(JsonElement w, string name)
         => w.TryGetProperty(name, out var wert) && wert.ValueKind == JsonValueKind.String ? wert.GetString() : null;
 
     private async Task BearbeiteAsync(JsonElement w)
