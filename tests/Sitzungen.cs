@@ -106,12 +106,22 @@ public class Sitzungen
         await relais.SendeAsync(new { kind = "clip-set", von = "b1", text = "vom Helfer" });
         Assert.True((bool)relais.Naechste("clip-gesetzt")["ok"]!);
         Assert.Equal("vom Helfer", NSPasteboard.GeneralPasteboard.GetStringForType(NSPasteboard.NSPasteboardTypeString));
-        NSApplication.SharedApplication.BeginInvokeOnMainThread(() =>
+        void Kopiere(string text) => NSApplication.SharedApplication.BeginInvokeOnMainThread(() =>
         {
             NSPasteboard.GeneralPasteboard.ClearContents();
-            NSPasteboard.GeneralPasteboard.SetStringForType("vom Besitzer", NSPasteboard.NSPasteboardTypeString);
+            NSPasteboard.GeneralPasteboard.SetStringForType(text, NSPasteboard.NSPasteboardTypeString);
         });
+        Kopiere("vom Besitzer");
         Assert.Equal("vom Besitzer", (string?)relais.Naechste("clip")["text"]);
+        // What the owner copies while a bank window locks the screen never goes out, not even after the lock.
+        var kennung = relais.Dienst.AktuellerSchildstand!.Kennung;
+        relais.Dienst.Schutz.Befund(kennung, [BankfensterErkennung.Kennung("7", "Sparkasse")], true, true, "bankfenster");
+        Kopiere("TAN 123456");
+        await Task.Delay(1500);
+        relais.Dienst.Schutz.Befund(kennung, [], true, true, "bankfenster");
+        await Task.Delay(1500);
+        Kopiere("danach");
+        Assert.Equal("danach", (string?)relais.Naechste("clip")["text"]);
         await relais.SendeAsync(new { kind = "aktion", von = "b1", name = "terminal" });
         Assert.True((bool)relais.Naechste("aktion-ergebnis")["ok"]!);
 

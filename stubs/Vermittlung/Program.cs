@@ -47,7 +47,8 @@ app.Map("/api/host", async (HttpContext k, string geraet, string schluessel) =>
     {
         if (binaer is not null)
         {
-            foreach (var b in host.Betrachter.Values) await b.SendeAsync(binaer);
+            // The picture goes only to the viewers the host has admitted and not dropped.
+            foreach (var b in host.Betrachter.Values.Where(b => b.Zugelassen)) await b.SendeAsync(binaer);
             return;
         }
         var nachricht = JsonNode.Parse(text!)!.AsObject();
@@ -56,7 +57,11 @@ app.Map("/api/host", async (HttpContext k, string geraet, string schluessel) =>
         foreach (var b in ziele)
         {
             await b.SendeAsync(text!);
-            if ((string?)nachricht["kind"] == "ende") await b.SchliesseAsync();
+            switch ((string?)nachricht["kind"])
+            {
+                case "zugelassen": b.Zugelassen = true; break;
+                case "ende": b.Zugelassen = false; await b.SchliesseAsync(); break;
+            }
         }
     });
     // A host that goes away, or reconnects, takes its viewers' connections with it.
@@ -242,6 +247,8 @@ app.Run();
 sealed class Leitung(WebSocket socket)
 {
     readonly SemaphoreSlim _senden = new(1, 1);
+    /// <summary>Set by the host's zugelassen for this viewer, cleared by its ende.</summary>
+    public volatile bool Zugelassen;
 
     public Task SendeAsync(object nachricht) => SendeAsync(JsonSerializer.Serialize(nachricht));
     public Task SendeAsync(string text) => SendeAsync(Encoding.UTF8.GetBytes(text), WebSocketMessageType.Text);

@@ -17,6 +17,7 @@ internal sealed class MacVerbundaufnahme : IDesktopAufnahme
     private readonly Func<long> _vorKodieren;
     private readonly List<SCStream> _stroeme = [];
     private readonly CVPixelBuffer _bild;
+    private CVPixelBuffer? _schwarz;
     private readonly Timer _takt;
     private readonly Stopwatch _uhr = Stopwatch.StartNew();
     private readonly object _sperre = new();
@@ -102,7 +103,8 @@ internal sealed class MacVerbundaufnahme : IDesktopAufnahme
 
     /// <summary>
     /// Packs the joint picture when a screen has delivered since the last tick, or when a keyframe is
-    /// asked for. An odd generation packs black instead, as for one screen.
+    /// asked for. An odd generation packs a black picture instead, as for one screen, and the joint
+    /// picture keeps what the screens left in it.
     /// </summary>
     private unsafe void Takt(bool immer)
     {
@@ -116,10 +118,20 @@ internal sealed class MacVerbundaufnahme : IDesktopAufnahme
                 _schutzGeneration = generation;
                 _packer.FordereSchluesselbild();
             }
+            var bild = _bild;
             if ((generation & 1) != 0)
-                DesktopBildschutz.SchwaerzeBgra(new Span<byte>((void*)_bild.BaseAddress, (int)(_bild.BytesPerRow * Hoehe)));
+            {
+                if (_schwarz is null)
+                {
+                    _schwarz = new CVPixelBuffer(Breite, Hoehe, CVPixelFormatType.CV32BGRA);
+                    _schwarz.Lock(0);
+                    try { DesktopBildschutz.SchwaerzeBgra(new Span<byte>((void*)_schwarz.BaseAddress, (int)(_schwarz.BytesPerRow * Hoehe))); }
+                    finally { _schwarz.Unlock(0); }
+                }
+                bild = _schwarz;
+            }
             Interlocked.Increment(ref _bilder);
-            _packer.Packe(_bild, new CMTime(_uhr.ElapsedTicks, (int)Stopwatch.Frequency), generation);
+            _packer.Packe(bild, new CMTime(_uhr.ElapsedTicks, (int)Stopwatch.Frequency), generation);
         }
     }
 
@@ -130,9 +142,20 @@ internal sealed class MacVerbundaufnahme : IDesktopAufnahme
         {
             if (_gestoppt) return;
             var breite = Math.Min((int)bild.Width, Breite - links) * 4;
-            for (var zeile = 0; zeile < Math.Min((int)bild.Height, Hoehe - oben); zeile++)
-                Buffer.MemoryCopy((byte*)bild.BaseAddress + zeile * bild.BytesPerRow,
-                    (byte*)_bild.BaseAddress + (oben + zeile) * _bild.BytesPerRow + links * 4, breite, breite);
+            // A pixel buffer has its base address only while it is locked.
+            bild.Lock(0);
+            _bild.Lock(0);
+            try
+            {
+                for (var zeile = 0; zeile < Math.Min((int)bild.Height, Hoehe - oben); zeile++)
+                    Buffer.MemoryCopy((byte*)bild.BaseAddress + zeile * bild.BytesPerRow,
+                        (byte*)_bild.BaseAddress + (oben + zeile) * _bild.BytesPerRow + links * 4, breite, breite);
+            }
+            finally
+            {
+                _bild.Unlock(0);
+                bild.Unlock(0);
+            }
             _neu = true;
         }
     }
@@ -152,6 +175,7 @@ internal sealed class MacVerbundaufnahme : IDesktopAufnahme
             _packer.Abschliessen();
             _packer.Dispose();
             _bild.Dispose();
+            _schwarz?.Dispose();
         }
     }
 

@@ -45,8 +45,10 @@ internal sealed partial class Vermittlungsdienst
     private DesktopAufnahmewahl? _wahl;
     private DesktopBildschutz? _bildschutz;
     private readonly Ferneingabe _eingabe = new();
-    private long _ablagezaehler = -1;
+    private long _ablagezaehler = -1, _ablagegeneration;
     private Timer? _ablagetakt;
+    /// <summary>A helper's write and a look at the owner's copies take turns, so that write is never read back as a copy.</summary>
+    private readonly SemaphoreSlim _ablage = new(1, 1);
 
     private DesktopFamilienalarm? _familienalarm;
 
@@ -143,8 +145,14 @@ internal sealed partial class Vermittlungsdienst
                 await SendeAn(von, Bildschutz.Gesperrt ? new { kind = "verweigert", art } : new { kind = "clip", text = await Plattform.AblageLesenAsync() });
                 return;
             case "clip-set":
-                var gesetzt = await Plattform.AblageSetzenAsync(Text(w, "text") ?? "", () => !Bildschutz.Gesperrt);
-                if (gesetzt is { } zaehler) Interlocked.Exchange(ref _ablagezaehler, zaehler);
+                long? gesetzt;
+                await _ablage.WaitAsync();
+                try
+                {
+                    gesetzt = await Plattform.AblageSetzenAsync(Text(w, "text") ?? "", () => !Bildschutz.Gesperrt);
+                    if (gesetzt is { } zaehler) Interlocked.Exchange(ref _ablagezaehler, zaehler);
+                }
+                finally { _ablage.Release(); }
                 await SendeAn(von, new { kind = "clip-gesetzt", ok = gesetzt is not null });
                 return;
             case "move" or "button" or "wheel" or "key" or "char":
@@ -320,6 +328,7 @@ internal sealed partial class Vermittlungsdienst
             Melde);
         try { await _wahl.StarteAsync(0); }
         catch (InvalidOperationException fehler) { Melde("Aufnahme: " + fehler.Message); }
+        Interlocked.Exchange(ref _ablagegeneration, Bildschutz.Generation);
         Interlocked.Exchange(ref _ablagezaehler, await Plattform.AblageZaehlerAsync());
         _ablagetakt = new Timer(_ => _ = PruefeAblageAsync(), null, TimeSpan.FromSeconds(1), TimeSpan.FromSeconds(1));
     }
@@ -327,9 +336,28 @@ internal sealed partial class Vermittlungsdienst
     /// <summary>What the owner copies goes to the viewers whose clipboard right is on.</summary>
     private async Task PruefeAblageAsync()
     {
-        var (zaehler, text) = await Plattform.AblagePruefenAsync(Interlocked.Read(ref _ablagezaehler));
-        if (text is null || zaehler == 0) return;
-        Interlocked.Exchange(ref _ablagezaehler, zaehler);
+        // A tick finds the clipboard busy with a write or an earlier tick and leaves it to the next one.
+        if (!await _ablage.WaitAsync(0)) return;
+        string? text;
+        try
+        {
+            var generation = Bildschutz.Generation;
+            if (generation != Interlocked.Read(ref _ablagegeneration))
+            {
+                // What the owner copied while the screen was protected never goes out: once the
+                // protection has ended, the count of that moment becomes the known one.
+                if (Bildschutz.Gesperrt) return;
+                var jetzt = await Plattform.AblageZaehlerAsync();
+                if (Bildschutz.Generation != generation) return;
+                Interlocked.Exchange(ref _ablagezaehler, jetzt);
+                Interlocked.Exchange(ref _ablagegeneration, generation);
+                return;
+            }
+            (var zaehler, text) = await Plattform.AblagePruefenAsync(Interlocked.Read(ref _ablagezaehler));
+            if (text is null || zaehler == 0) return;
+            Interlocked.Exchange(ref _ablagezaehler, zaehler);
+        }
+        finally { _ablage.Release(); }
         Verbunden[] ziele;
         lock (_sperre) ziele = _verbunden.Values.Where(v => v.Rechte.Zwischenablage).ToArray();
         foreach (var v in ziele) await SendeAn(v.Wer.Id, new { kind = "clip", text });
