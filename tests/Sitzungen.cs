@@ -46,6 +46,7 @@ public class Sitzungen
         // "With PIN" gives the guest a new card with a PIN; the old card's closing cancels nothing.
         Assert.True(relais.Dienst.WaehlePin(new DesktopPinWahl(karte.Id, false, new DesktopRechte(), Zulassen: true, MitPin: true)));
         Assert.False(relais.Dienst.WaehlePin(new DesktopPinWahl(karte.Id, false, new DesktopRechte(), Abbrechen: true)));
+        Assert.True((bool)relais.Naechste("warte", "g1")["pin"]!);
         var mitPin = Assert.Single(relais.Dienst.Pins());
         Assert.Matches("^[0-9]{6}$", mitPin.Pin);
         await relais.SendeAsync(new { kind = "pin", von = "g1", pin = mitPin.Pin });
@@ -58,6 +59,21 @@ public class Sitzungen
         relais.Dienst.WaehlePin(new DesktopPinWahl(zweite.Id, false, new DesktopRechte(), Abbrechen: true));
         Assert.Equal("abgebrochen", (string?)relais.Naechste("abgelehnt", "b2")["grund"]);
         Assert.Empty(relais.Dienst.Pins());
+    }
+
+    [Fact]
+    public async Task EinFeldAndererArtMachtDieNachrichtUnlesbarNichtDieLeitung()
+    {
+        await using var relais = new Relais();
+        await relais.AnfrageAsync("b1");
+        relais.Naechste("zugelassen");
+        await relais.SendeAsync(new { kind = "bildschirm", von = "b1", nummer = "x" });
+        await relais.SendeAsync(new { kind = "file-begin", von = "b1", name = 5, size = 3 });
+        await relais.SendeAsync(new { kind = "chat", von = "b1", text = "noch da?" });
+        Assert.True(relais.Dienst.SendeChat("ja"));
+        Assert.Equal("ja", (string?)relais.Naechste("chat")["text"]);
+        await relais.SendeAsync(new { kind = "clip-get", von = "b1" });
+        relais.Naechste("clip");
     }
 
     [Fact]
@@ -103,8 +119,12 @@ public class Sitzungen
         // The joint picture of the two stand-in screens is 1920×540.
         await Relais.Bis(() => relais.LetztesSchluesselbild is { } b && (b[8] << 8 | b[9]) == 1920 && (b[10] << 8 | b[11]) == 540);
 
-        await relais.SendeAsync(new { kind = "clip-set", von = "b1", text = "vom Helfer" });
-        Assert.True((bool)relais.Naechste("clip-gesetzt")["ok"]!);
+        // The same text again is set as well.
+        foreach (var _ in new[] { 1, 2 })
+        {
+            await relais.SendeAsync(new { kind = "clip-set", von = "b1", text = "vom Helfer" });
+            Assert.True((bool)relais.Naechste("clip-gesetzt")["ok"]!);
+        }
         Assert.Equal("vom Helfer", NSPasteboard.GeneralPasteboard.GetStringForType(NSPasteboard.NSPasteboardTypeString));
         void Kopiere(string text) => NSApplication.SharedApplication.BeginInvokeOnMainThread(() =>
         {

@@ -21,17 +21,15 @@ public class Texte
     };
 
     [Fact]
-    public void DasTrayMenueStelltDieTrennungInsRechteuntermenue()
+    public void DasMenueZeigtDieRechteAlsHakenUndDieTrennungDaneben()
     {
-        var punkte = Hostmenue.FuerTray(Hostmenue.Baue(Zustand(), Hostsprachwahl.Deutsch));
-        Assert.Equal(["kennung", "einstellungen", "schutzengel", "", "rechte.b1", "trennen.b2", "", "austausch", "aktualisierung", "", "fassung"],
+        var punkte = Hostmenue.Baue(Zustand(), Hostsprachwahl.Deutsch);
+        Assert.Equal(["kennung", "einstellungen", "schutzengel", "", "rechte.b1", "trennen.b1", "trennen.b2", "", "austausch", "aktualisierung", "", "fassung"],
             punkte.Select(p => p.Id));
         var rechte = punkte.Single(p => p.Id == "rechte.b1");
         Assert.Equal("Rechte von Bea", rechte.Beschriftung);
-        Assert.Equal(["rechte.b1.eingabe", "rechte.b1.system", "rechte.b1.zwischenablage", "rechte.b1.dateien", "", "trennen.b1"],
-            rechte.Untermenue.Select(p => p.Id));
-        Assert.True(rechte.Untermenue[4].Trenner);
-        Assert.Equal([false, false, false, true], rechte.Untermenue.Take(4).Select(p => p.Angehakt));
+        Assert.Equal(["rechte.b1.eingabe", "rechte.b1.system", "rechte.b1.zwischenablage", "rechte.b1.dateien"], rechte.Untermenue.Select(p => p.Id));
+        Assert.Equal([false, false, false, true], rechte.Untermenue.Select(p => p.Angehakt));
         Assert.Equal("elvavik Host 1.4.0", punkte[^1].Beschriftung);
         Assert.False(punkte[^1].Aktiviert);
 
@@ -45,8 +43,8 @@ public class Texte
     [Fact]
     public void OhneVerbindungenStehtKeinDoppelterTrenner()
     {
-        var punkte = Hostmenue.FuerTray(Hostmenue.Baue(new Menuezustand { Fassung = "1" }, Hostsprachwahl.Deutsch));
-        Assert.Equal(["kennung", "einstellungen", "schutzengel", "", "fassung"], punkte.Select(p => p.Id));
+        var punkte = Hostmenue.Baue(new Menuezustand { Fassung = "1", AustauschordnerVorhanden = true }, Hostsprachwahl.Deutsch);
+        Assert.Equal(["kennung", "einstellungen", "schutzengel", "", "austausch", "", "fassung"], punkte.Select(p => p.Id));
         // The tray JSON keeps the names the menu reads back.
         Assert.Contains("\"beschriftung\":\"Meine Kennung", JsonSerializer.Serialize(punkte, Menuevertrag.Format));
     }

@@ -100,7 +100,7 @@ internal sealed class Fensterdienst : IDisposable
     private DesktopUiStand Stand()
     {
         var einstellungen = _dienst.Einstellungen.Stand;
-        var menue = Hostmenue.FuerTray(Hostmenue.Baue(_dienst.Menuestand(), Hostsprache.Bestimme(einstellungen.Sprache)));
+        var menue = Hostmenue.Baue(_dienst.Menuestand(), Hostsprache.Bestimme(einstellungen.Sprache));
         lock (_sperre)
         {
             var stand = new DesktopUiStand(menue, einstellungen, _dienst.Pins(), _aktion!, _meldung!, DateiEmpfang.Ordner);

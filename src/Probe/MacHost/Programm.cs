@@ -93,7 +93,9 @@ internal static class Programm
                      ("ueber", () => { menue.Einstellungen(); menue.ZeigeReiter(5); }),
                      ("einstellungen", menue.Einstellungen),
                      ("update", menue.SucheAktualisierung),
-                     ("beenden", () => NSApplication.SharedApplication.Terminate(null)),
+                     // Quitting lets the family alarm send its last end reports first.
+                     ("beenden", () => _dienst!.BeendeAsync().AsTask().ContinueWith(_ =>
+                         NSApplication.SharedApplication.BeginInvokeOnMainThread(() => NSApplication.SharedApplication.Terminate(null)))),
                  })
         {
             var punkt = new NSMenuItem(MacMenueTexte.Text(sprache, schluessel));

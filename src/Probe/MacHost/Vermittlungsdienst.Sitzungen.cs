@@ -146,14 +146,16 @@ internal sealed partial class Vermittlungsdienst
                 return;
             case "clip-set":
                 long? gesetzt;
+                var wunsch = Text(w, "text") ?? "";
                 await _ablage.WaitAsync();
                 try
                 {
-                    gesetzt = await Plattform.AblageSetzenAsync(Text(w, "text") ?? "", () => !Bildschutz.Gesperrt);
+                    gesetzt = await Plattform.AblageSetzenAsync(wunsch, () => !Bildschutz.Gesperrt);
                     if (gesetzt is { } zaehler) Interlocked.Exchange(ref _ablagezaehler, zaehler);
                 }
                 finally { _ablage.Release(); }
-                await SendeAn(von, new { kind = "clip-gesetzt", ok = gesetzt is not null });
+                // Null also stands for text that was there already: that is set as well, unless the lock refused it.
+                await SendeAn(von, new { kind = "clip-gesetzt", ok = gesetzt is not null || !Bildschutz.Gesperrt && await Plattform.AblageLesenAsync() == wunsch });
                 return;
             case "move" or "button" or "wheel" or "key" or "char":
                 // While the screen is protected, input is dropped.
@@ -209,6 +211,8 @@ internal sealed partial class Vermittlungsdienst
             _karten[karte.Anzeige.Id] = karte;
         }
         Wachhalten.WeckeBildschirm();
+        // A guest's card lapses unanswered after two minutes, and the guest is refused then.
+        if (wer.Fremd) _ = Task.Delay(Gastfrist + TimeSpan.FromSeconds(1)).ContinueWith(_ => Pins());
         Melde($"Anfrage von {wer.Name}: PIN-Karte");
         await SendeAn(wer.Id, new { kind = "warte", pin = !wer.Fremd });
     }
@@ -221,15 +225,23 @@ internal sealed partial class Vermittlungsdienst
         await SendeAn(an, new { kind = "ende" });
     }
 
-    /// <summary>Die offenen Karten; die eines Gasts verfällt nach zwei Minuten.</summary>
+    /// <summary>Die offenen Karten; die eines Gasts verfällt nach zwei Minuten, und der Gast wird abgewiesen.</summary>
     internal DesktopPinAnzeige[] Pins()
     {
+        Karte[] abgelaufen;
+        DesktopPinAnzeige[] offen;
         lock (_sperre)
         {
-            foreach (var alt in _karten.Where(k => k.Value.Wer.Fremd && DateTime.UtcNow - k.Value.Seit > Gastfrist).Select(k => k.Key).ToArray())
-                _karten.Remove(alt);
-            return _karten.Values.Select(k => k.Anzeige).ToArray();
+            abgelaufen = _karten.Values.Where(k => k.Wer.Fremd && DateTime.UtcNow - k.Seit > Gastfrist).ToArray();
+            foreach (var alt in abgelaufen) _karten.Remove(alt.Anzeige.Id);
+            offen = _karten.Values.Select(k => k.Anzeige).ToArray();
         }
+        foreach (var alt in abgelaufen)
+        {
+            Melde($"Anfrage von {alt.Wer.Name} abgelaufen");
+            _ = WeiseAbAsync(alt.Wer.Id, "abgelaufen");
+        }
+        return offen;
     }
 
     private async Task PinAsync(string von, string pin)
@@ -268,12 +280,13 @@ internal sealed partial class Vermittlungsdienst
                 // The card with its PIN is a new card, so the closing of the old one cancels nothing.
                 var neu = karte with { Anzeige = karte.Anzeige with { Id = Guid.NewGuid().ToString("N"), Pin = NeuePin(), Rechte = wahl.Rechte } };
                 _karten[neu.Anzeige.Id] = neu;
-                return true;
             }
-            if (!wahl.Abbrechen && !wahl.Zulassen)
+            else if (!wahl.Abbrechen && !wahl.Zulassen)
                 _karten[wahl.Id] = karte with { Anzeige = karte.Anzeige with { ZwoelfStunden = wahl.ZwoelfStunden && !karte.Wer.Fremd, Rechte = wahl.Rechte } };
         }
-        if (wahl.Abbrechen)
+        // The guest now waits for the PIN, as a viewer with a PIN card does.
+        if (wahl.Zulassen && wahl.MitPin) _ = SendeAn(karte.Wer.Id, new { kind = "warte", pin = true });
+        else if (wahl.Abbrechen)
         {
             Melde($"Anfrage von {karte.Wer.Name} abgebrochen");
             _ = WeiseAbAsync(karte.Wer.Id, "abgebrochen");
@@ -362,6 +375,9 @@ internal sealed partial class Vermittlungsdienst
         lock (_sperre) ziele = _verbunden.Values.Where(v => v.Rechte.Zwischenablage).ToArray();
         foreach (var v in ziele) await SendeAn(v.Wer.Id, new { kind = "clip", text });
     }
+
+    /// <summary>Before quitting: the family alarm sends the end reports of its open sessions.</summary>
+    internal ValueTask BeendeAsync() => _familienalarm?.DisposeAsync() ?? ValueTask.CompletedTask;
 
     /// <summary>Drops a viewer; the last one ends the session. The owner's drops count towards revocation.</summary>
     private async Task EntferneAsync(string id, bool vomBesitzer, bool sagen)

@@ -113,7 +113,8 @@ internal sealed partial class Vermittlungsdienst
                     using var nachricht = JsonDocument.Parse(ganz.ToArray());
                     await BearbeiteAsync(nachricht.RootElement);
                 }
-                catch (JsonException) { Melde("Unlesbare Nachricht der Vermittlung"); }
+                // A field of another JSON kind than its handler reads makes the message as unreadable.
+                catch (Exception fehler) when (fehler is JsonException or InvalidOperationException) { Melde("Unlesbare Nachricht der Vermittlung"); }
             }
             ganz.SetLength(0);
         }
