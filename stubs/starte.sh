@@ -3,6 +3,7 @@
 # and output are its screen. The localhost certificate is made once and trusted in the system store.
 #   stubs/starte.sh [ANGEBOTSORDNER]          server in the background (log: stubs/vermittlung.log), host in front
 #   stubs/starte.sh server [ANGEBOTSORDNER]   the server alone, in front
+#   stubs/starte.sh zertifikat                only the certificate (the tests' family API uses it too)
 set -e
 cd "$(dirname "$0")/.."
 zert=/usr/local/share/ca-certificates/elvavik-standin.crt
@@ -16,6 +17,7 @@ if [ ! -f "$zert" ] || [ ! -f "$schluessel" ]; then
     chmod 600 "$schluessel"
     update-ca-certificates >/dev/null
 fi
+[ "$1" = zertifikat ] && exit 0
 export Kestrel__Certificates__Default__Path="$zert" Kestrel__Certificates__Default__KeyPath="$schluessel"
 if [ "$1" = server ]; then
     shift

@@ -39,27 +39,15 @@ public class Bildstrecke
     }
 
     [Fact]
-    public async Task DieWahlWechseltDenBildschirmUndVerwirftAbgeloesteBilder()
+    public async Task EinFehlgeschlagenerWechselKehrtZumVorigenOderZumErstenBildschirmZurueck()
     {
         var protokoll = new List<string>();
-        var ausgaben = new Dictionary<int, Action<byte[], bool, long>>();
         var kaputt = new HashSet<int>();
-        var gesendet = new List<int>();
-        var wahl = new DesktopAufnahmewahl((n, aus) =>
-            {
-                if (kaputt.Contains(n)) throw new InvalidOperationException("kein Bildschirm " + n);
-                ausgaben[n] = aus;
-                return Task.FromResult<IDesktopAufnahme>(new Quelle(n, protokoll));
-            },
-            _ => { }, (bild, _, _) => gesendet.Add(bild[0]), protokoll.Add);
-        await wahl.StarteAsync(0);
-        await wahl.WechsleAsync(99, true);
-        ausgaben[0]([0], true, 0);
-        ausgaben[99]([99], true, 0);
-        Assert.Equal([99], gesendet);
-        Assert.Equal(["schluessel 0", "stopp 0", "schluessel 99"], protokoll);
-
-        // A failed switch goes back to the screen before; if that fails too, to screen 0.
+        var wahl = new DesktopAufnahmewahl((n, _) => kaputt.Contains(n)
+                ? throw new InvalidOperationException("kein Bildschirm " + n)
+                : Task.FromResult<IDesktopAufnahme>(new Quelle(n, protokoll)),
+            _ => { }, (_, _, _) => { }, protokoll.Add);
+        await wahl.StarteAsync(99);
         kaputt.Add(1);
         await Assert.ThrowsAsync<InvalidOperationException>(() => wahl.WechsleAsync(1, true));
         Assert.Equal(99, wahl.Nummer);

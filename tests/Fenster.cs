@@ -3,6 +3,7 @@ using System.Net.Http.Json;
 using AppKit;
 using CoreGraphics;
 using ElvaVik.DeviceDirectory.Client;
+using ElvaVik.Host.Windows;
 using ElvaVik.Probe.MacHost;
 using ElvaVik.Shell.Windows;
 using Foundation;
@@ -21,7 +22,10 @@ sealed class Familienleitung : HttpMessageHandler
     }
 }
 
-/// <summary>One window service for the tests, on its fixed port, with a relay that is never connected.</summary>
+/// <summary>
+/// One window service for the tests, on its fixed port, with a relay that is never connected; the
+/// mediation address offers a newer version.
+/// </summary>
 public sealed class Dienstumgebung : IDisposable
 {
     internal readonly string Ordner = Directory.CreateTempSubdirectory().FullName;
@@ -34,7 +38,7 @@ public sealed class Dienstumgebung : IDisposable
         var identitaet = DeviceIdentity.LoadOrCreate(Ordner);
         var einstellungen = new DesktopEinstellungen(Ordner, Ordner);
         einstellungen.Lade();
-        Dienst = new Vermittlungsdienst("https://localhost:1", identitaet, einstellungen, Ordner);
+        Dienst = new Vermittlungsdienst(Aktualisierung.Server(new string('0', 64)), identitaet, einstellungen, Ordner);
         Fenster = new Fensterdienst(Dienst, new FamilienHostclient("https://familie.test", identitaet.ShortId, () => identitaet.Schluessel, Familie));
         Fenster.Starte();
     }
@@ -65,6 +69,13 @@ public class Fenster(Dienstumgebung umgebung) : IClassFixture<Dienstumgebung>
         Assert.Contains("\"Thema\":\"dunkel\"", File.ReadAllText(Path.Combine(umgebung.Ordner, "einstellungen.json")));
         Assert.True((await DesktopMenueclient.HoleAsync())!.Einstellungen.RequirePin);
         Assert.False(await DesktopMenueclient.SpeichereEinstellungenAsync(stand with { Thema = "lila" }));
+    }
+
+    [Fact]
+    public async Task DieSucheNachAktualisierungenMeldetDieNeuereFassung()
+    {
+        Assert.True(await DesktopMenueclient.KlickeAsync("aktualisierung"));
+        Assert.Equal(Hostsprache.Text("H.Aktualisierung.Neu", "1.5.0"), (await DesktopMenueclient.HoleAsync())!.Meldung);
     }
 
     [Fact]

@@ -20,10 +20,13 @@ sealed class Relais : IAsyncDisposable
     readonly TaskCompletionSource<WebSocket> _host = new(TaskCreationOptions.RunContinuationsAsynchronously);
     readonly BlockingCollection<JsonNode> _text = new();
     public int Bilder;
-    public byte[]? LetztesSchluesselbild;
     public readonly string Ordner = Directory.CreateTempSubdirectory().FullName;
     public readonly Vermittlungsdienst Dienst;
     public readonly DesktopEinstellungen Einstellungen;
+    /// <summary>Where the host's log stood when this relay began: what follows is this test's.</summary>
+    readonly long _protokollanfang = File.Exists(Vermittlungsdienst.Protokollpfad) ? new FileInfo(Vermittlungsdienst.Protokollpfad).Length : 0;
+
+    public string Protokoll() => Encoding.UTF8.GetString(File.ReadAllBytes(Vermittlungsdienst.Protokollpfad)[(int)_protokollanfang..]);
 
     static Relais()
     {
@@ -50,11 +53,7 @@ sealed class Relais : IAsyncDisposable
                 ganz.Write(puffer, 0, r.Count);
                 if (!r.EndOfMessage) continue;
                 if (r.MessageType == WebSocketMessageType.Text) _text.Add(JsonNode.Parse(ganz.ToArray())!);
-                else
-                {
-                    Interlocked.Increment(ref Bilder);
-                    if (ganz.ToArray() is [0, 0, 0, 1, 0x67, ..] schluessel) LetztesSchluesselbild = schluessel;
-                }
+                else Interlocked.Increment(ref Bilder);
                 ganz.SetLength(0);
             }
         });

@@ -1,5 +1,10 @@
 using System.Net;
 using System.Net.Http.Json;
+using System.Security.Cryptography.X509Certificates;
+using ElvaVik.DeviceDirectory.Client;
+using Microsoft.AspNetCore.Builder;
+using Microsoft.AspNetCore.Hosting;
+using Microsoft.AspNetCore.Http;
 using ElvaVik.Probe.MacHost;
 
 namespace ElvaVik.Probe.MacHost.Tests;
@@ -87,5 +92,40 @@ public class Schutz
         await alarm.PruefeAsync();
         Assert.Equal(["/api/familie/host/alarm", "/api/familie/host/stand", "/api/familie/host/stand beendet",
             "/api/familie/host/stand beendet", "/api/familie/host/stand beendet"], familie.Pfade);
+    }
+
+    [Fact]
+    public async Task DerAlarmAusDerSperreGehtMitGeraetUndGeheimnisAnDieFamilieUndDasBeendenMeldetSeinEnde()
+    {
+        // The family API answers only over HTTPS: a server on this machine with the stand-in's trusted
+        // certificate for localhost, which .ci/run and stubs/starte.sh make.
+        using var zertifikat = X509Certificate2.CreateFromPemFile("/usr/local/share/ca-certificates/elvavik-standin.crt",
+            "/etc/ssl/private/elvavik-standin.key");
+        var port = new Uri(Start.FreieAdresse()).Port;
+        var gemeldet = new List<string>();
+        var bau = WebApplication.CreateSlimBuilder();
+        bau.WebHost.ConfigureKestrel(k => k.ListenLocalhost(port, l => l.UseHttps(zertifikat)));
+        await using var server = bau.Build();
+        server.MapPost("/api/familie/host/{art}", async (string art, HttpRequest r) =>
+        {
+            gemeldet.Add(art + " " + await new StreamReader(r.Body).ReadToEndAsync());
+            return Results.Json(new { alarmId = "a1", mailstand = "gesendet" });
+        });
+        await server.StartAsync();
+
+        var ordner = Directory.CreateTempSubdirectory().FullName;
+        var identitaet = DeviceIdentity.LoadOrCreate(ordner);
+        var einstellungen = new DesktopEinstellungen(ordner, ordner);
+        var dienst = new Vermittlungsdienst($"https://localhost:{port}", identitaet, einstellungen, ordner);
+        var kennung = Guid.NewGuid().ToString("N");
+        Assert.Equal("gesendet", await dienst.AlarmiereSchutzengelAsync(kennung));
+        var alarm = Assert.Single(gemeldet);
+        Assert.StartsWith("alarm ", alarm);
+        Assert.Contains(identitaet.ShortId, alarm);
+        Assert.Contains(identitaet.Schluessel, alarm);
+        Assert.Contains(kennung, alarm);
+        // Quitting sends the session's end report first.
+        await dienst.BeendeAsync();
+        Assert.Matches("^stand .*\"beendet\":true", gemeldet[^1]);
     }
 }

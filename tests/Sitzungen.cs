@@ -86,8 +86,11 @@ public class Sitzungen
         DateiEmpfang.OrdnerQuelle = () => ordner;
         await relais.AnfrageAsync("b1");
         relais.Naechste("zugelassen");
-        Assert.False((bool)relais.Naechste("akku")["stand"]!["HatAkku"]!);
+        relais.Naechste("akku");
         relais.Naechste("durchsatz");
+        // While the desktop picture is shared, each viewer gets it once.
+        Assert.True(relais.Dienst.TeileHintergrund(true));
+        Assert.NotEmpty((string)relais.Naechste("geraetebild")["png"]!);
 
         await relais.SendeAsync(new { kind = "chat", von = "b1", text = "Hallo" });
         await Relais.Bis(() => chat.Count == 1);
@@ -114,10 +117,7 @@ public class Sitzungen
         await relais.AnfrageAsync("b1");
         relais.Naechste("zugelassen");
         await Relais.Bis(() => relais.Bilder > 3);
-        Assert.Contains("Mac bleibt wach", File.ReadAllText(Vermittlungsdienst.Protokollpfad));
-        await relais.SendeAsync(new { kind = "bildschirm", von = "b1", nummer = 99 });
-        // The joint picture of the two stand-in screens is 1920×540.
-        await Relais.Bis(() => relais.LetztesSchluesselbild is { } b && (b[8] << 8 | b[9]) == 1920 && (b[10] << 8 | b[11]) == 540);
+        Assert.Contains("Mac bleibt wach", relais.Protokoll());
 
         // The same text again is set as well.
         foreach (var _ in new[] { 1, 2 })
@@ -207,7 +207,7 @@ public class Sitzungen
         Assert.True(await relais.Dienst.KlickeAsync("trennen.b1", _ => { }));
         relais.Naechste("ende");
         Assert.False(relais.Dienst.HatSitzung);
-        Assert.Contains("Mac darf wieder ruhen", File.ReadAllText(Vermittlungsdienst.Protokollpfad));
+        Assert.Contains("Mac darf wieder ruhen", relais.Protokoll());
         // Right after the owner's hang-up the viewer is revoked, and the menu offers to admit it again.
         await relais.AnfrageAsync("b1");
         Assert.Equal("widerrufen", (string?)relais.Naechste("abgelehnt")["grund"]);

@@ -1,4 +1,5 @@
 using System.Text.Json;
+using ElvaVik.Desktop;
 using ElvaVik.Host.Windows;
 using ElvaVik.Probe.MacHost;
 using ElvaVik.Shell.Windows;
@@ -50,17 +51,17 @@ public class Texte
     }
 
     [Fact]
-    public void HostspracheWaehltFaelltZurueckUndSetztWerteEin()
+    public void SprachenOhneEigeneTexteSprechenEnglischUndNurEchteAdressenGelten()
     {
         try
         {
             Assert.Equal(Hostsprachwahl.Franzoesisch, Hostsprache.Bestimme("fr"));
-            Assert.Equal("Disconnect {0}", Hostsprache.Text("H.Tray.Trennen"));
+            Assert.Equal(Hostsprache.TextIn(Hostsprachwahl.Englisch, "H.Tray.Trennen"), Hostsprache.Text("H.Tray.Trennen"));
+            Assert.NotEqual(Hostsprache.TextIn(Hostsprachwahl.Englisch, "H.Tray.Trennen"), Hostsprache.TextIn(Hostsprachwahl.Deutsch, "H.Tray.Trennen"));
             Assert.Equal(Hostsprachwahl.Englisch, Hostsprache.Bestimme("xx"));
-            Assert.Equal(Hostsprachwahl.Deutsch, Hostsprache.Bestimme("de"));
-            Assert.Equal("Max trennen", Hostsprache.Text("H.Tray.Trennen", "Max"));
-            Assert.Equal("Schutzengel", DesktopSchutzengeltexte.Knopf);
-            Assert.Equal("Einladung abgelaufen", DesktopSchutzengeltexte.Zustand("abgelaufen"));
+            // The app menu knows exact language codes only.
+            Assert.Equal(MacMenueTexte.Text("en", "beenden"), MacMenueTexte.Text("de-AT", "beenden"));
+            Assert.NotEqual(MacMenueTexte.Text("en", "beenden"), MacMenueTexte.Text("de", "beenden"));
             Assert.Equal(DesktopSchutzengeltexte.Fehler("fehler"), DesktopSchutzengeltexte.Fehler(null));
             Assert.True(DesktopSchutzengeltexte.EmailGueltig(" anna@example.org "));
             Assert.False(DesktopSchutzengeltexte.EmailGueltig("anna@localhost"));
@@ -70,15 +71,20 @@ public class Texte
     }
 
     [Fact]
-    public void DieKontozeileNenntDasDatumNurBeiPassenderDatei()
+    public async Task DieZuordnungZumKontoStehtMitDatumInDerKontozeile()
     {
         Hostsprache.Bestimme("de");
-        var ordner = Directory.CreateTempSubdirectory().FullName;
-        Assert.Equal("Aufgenommen in das Konto bea@example.org", DesktopKennungsanzeige.Aufgenommen("bea@example.org", ordner));
-        File.WriteAllText(Path.Combine(ordner, "kontozuordnung.txt"), " BEA@example.org\n");
-        File.SetLastWriteTimeUtc(Path.Combine(ordner, "kontozuordnung.txt"), new DateTime(2026, 3, 4, 12, 0, 0, DateTimeKind.Utc));
-        Assert.Equal("Aufgenommen in das Konto bea@example.org am 04.03.2026", DesktopKennungsanzeige.Aufgenommen("bea@example.org", ordner));
-        Assert.Equal("Aufgenommen in das Konto max@example.org", DesktopKennungsanzeige.Aufgenommen("max@example.org", ordner));
+        await using var relais = new Relais();
+        var geaendert = 0;
+        relais.Dienst.KontoGeaendert += () => Interlocked.Increment(ref geaendert);
+        await relais.SendeAsync(new { kind = "zugeordnet", konto = "bea@example.org" });
+        await Relais.Bis(() => geaendert == 1);
+        var datei = Path.Combine(relais.Ordner, "kontozuordnung.txt");
+        Assert.Equal("bea@example.org", File.ReadAllText(datei));
+        Assert.Equal($"Aufgenommen in das Konto bea@example.org am {File.GetLastWriteTime(datei):dd.MM.yyyy}",
+            DesktopKennungsanzeige.Aufgenommen(relais.Dienst.Konto!, relais.Ordner));
+        // Another account than the file's has no date.
+        Assert.Equal("Aufgenommen in das Konto max@example.org", DesktopKennungsanzeige.Aufgenommen("max@example.org", relais.Ordner));
         Assert.Equal("mailto:?subject=elvavik&body=Meine%20elvavik-Kennung%20ist%20A%26B%2C%20der%20Kopplungscode%2012%2034.",
             DesktopKennungsanzeige.Mailadresse("A&B", "12 34"));
     }

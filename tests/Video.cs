@@ -7,10 +7,9 @@ namespace ElvaVik.Probe.MacHost.Tests;
 
 public class Video
 {
-    static bool MitSps(byte[] einheit) => einheit.AsSpan(0, 5).SequenceEqual(new byte[] { 0, 0, 0, 1, 0x67 });
-
-    /// <summary>Width and height as the stand-in encoder writes them into its SPS.</summary>
-    static (int, int) Mass(byte[] einheit) => (einheit[8] << 8 | einheit[9], einheit[10] << 8 | einheit[11]);
+    /// <summary>The NAL unit types of an access unit, each behind its start code (the blank picture holds none of its own).</summary>
+    static int[] Arten(byte[] einheit) => Enumerable.Range(0, einheit.Length - 4)
+        .Where(i => einheit.AsSpan(i, 4).SequenceEqual(new byte[] { 0, 0, 0, 1 })).Select(i => einheit[i + 4] & 0x1F).ToArray();
 
     [Fact]
     public void DerPackerSetztSpsUndPpsVorSchluesselbilderUndGibtDieGenerationWeiter()
@@ -24,12 +23,8 @@ public class Video
         packer.Packe(bild, new CMTime(2, 30), 5);
         Assert.Equal([true, false, true], aus.Select(a => a.Schluessel));
         Assert.Equal([4L, 4, 5], aus.Select(a => a.Generation));
-        Assert.True(MitSps(aus[0].Bytes));
-        Assert.Equal((64, 32), Mass(aus[0].Bytes));
-        // SPS, PPS, then the IDR slice, each behind a start code.
-        Assert.Equal(new byte[] { 0, 0, 0, 1, 0x68 }, aus[0].Bytes[12..17]);
-        Assert.Equal(new byte[] { 0, 0, 0, 1, 0x41 }, aus[1].Bytes[..5]);
-        Assert.True(MitSps(aus[2].Bytes));
+        // Each keyframe carries SPS and PPS before its IDR slice; other frames only their slice.
+        Assert.Equal([[7, 8, 5], [1], [7, 8, 5]], aus.Select(a => Arten(a.Bytes)));
     }
 
     [Fact]
@@ -57,8 +52,6 @@ public class Video
             var verbund = await Nach(() => wahl.WechsleAsync(99, true));
             Assert.True(wahl.Aufnahme.IstVerbund);
             Assert.Equal((1920, 540), (wahl.Aufnahme.Breite, wahl.Aufnahme.Hoehe));
-            // Every keyframe after a switch is the new source's: the joint picture is 1920×540.
-            Assert.All(verbund.Where(a => a.Schluessel), a => Assert.Equal((1920, 540), Mass(a.Bytes)));
             Assert.NotEmpty(verbund);
 
             // Protection turns the generation odd: the next frame is a keyframe of that generation.

@@ -1,4 +1,3 @@
-using ElvaVik.Desktop;
 using ElvaVik.Host.Windows.Access;
 using ElvaVik.Probe.MacHost;
 
@@ -80,11 +79,4 @@ public class Zugangsregeln
         wieder.Lade();
         Assert.Equal(new DesktopEinstellungsstand(RequirePin: true, Diagnose: false, Thema: "tuerkis", AnfragenVonFremden: false), wieder.Stand);
     }
-
-    [Theory]
-    [InlineData("de", "update", "Nach Aktualisierungen suchen")]
-    [InlineData("fr", "trennen", "Terminer la session")]
-    [InlineData("de-AT", "beenden", "Quit elvavik")]
-    public void MenuetexteFolgenDerSpracheUndFallenAufEnglischZurueck(string sprache, string schluessel, string text)
-        => Assert.Equal(text, MacMenueTexte.Text(sprache, schluessel));
 }

@@ -13,7 +13,6 @@ namespace Foundation
         public static NSUrl FromFilename(string pfad) => new(pfad);
         public static NSUrl? FromString(string adresse) => new(adresse);
         internal static NSUrl FuerProgramm(string bundle) => new("/Applications/" + bundle + ".app") { Bundle = bundle };
-        public override string ToString() => "file://" + Path;
     }
 }
 
@@ -73,10 +72,8 @@ namespace AppKit
 
     public sealed class NSRunningApplication : NSObject
     {
-        NSRunningApplication(string bundle) { BundleIdentifier = bundle; }
-        public string BundleIdentifier { get; }
         public static NSRunningApplication[] GetRunningApplications(string bundle)
-            => NSWorkspace.Laufend.ContainsKey(bundle) ? [new(bundle)] : [];
+            => NSWorkspace.Laufend.ContainsKey(bundle) ? [new()] : [];
     }
 
     /// <summary>The text screen: what the display would show goes to standard output, one line at a time.</summary>

@@ -78,7 +78,6 @@ namespace AppKit
     public partial class NSApplication : NSObject
     {
         internal static readonly BlockingCollection<Action> Hauptschleife = new();
-        static int _hauptfaden = -1;
         static int _bereit;
 
         public static NSApplication SharedApplication { get; } = new();
@@ -93,12 +92,9 @@ namespace AppKit
                     : 0;
         }
 
-        public static bool IsMainThread => Environment.CurrentManagedThreadId == Volatile.Read(ref _hauptfaden);
-
         /// <summary>Runs the main-thread queue on this thread until the process ends; input lines act on it.</summary>
         public void Run()
         {
-            Volatile.Write(ref _hauptfaden, Environment.CurrentManagedThreadId);
             Eingabezeilen.Starte();
             LaufeBis(() => false);
         }

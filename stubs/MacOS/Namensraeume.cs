@@ -59,14 +59,12 @@ namespace CoreGraphics
         public NFloat X, Y;
         public CGPoint(double x, double y) { X = (NFloat)x; Y = (NFloat)y; }
         public static readonly CGPoint Empty;
-        public override string ToString() => $"{{{X}, {Y}}}";
     }
 
     public struct CGSize
     {
         public NFloat Width, Height;
         public CGSize(double breite, double hoehe) { Width = (NFloat)breite; Height = (NFloat)hoehe; }
-        public override string ToString() => $"{{{Width}, {Height}}}";
     }
 
     public struct CGRect : IEquatable<CGRect>
@@ -75,12 +73,8 @@ namespace CoreGraphics
         public CGRect(double x, double y, double breite, double hoehe)
         { X = (NFloat)x; Y = (NFloat)y; Width = (NFloat)breite; Height = (NFloat)hoehe; }
         public static readonly CGRect Empty;
-        public NFloat Left => X;
         public NFloat Right => X + Width;
-        public NFloat Top => Y;
         public NFloat Bottom => Y + Height;
-        public CGPoint Location => new(X, Y);
-        public CGSize Size => new(Width, Height);
         public bool Contains(CGPoint p) => p.X >= X && p.X < X + Width && p.Y >= Y && p.Y < Y + Height;
         public bool Equals(CGRect o) => X == o.X && Y == o.Y && Width == o.Width && Height == o.Height;
         public override bool Equals(object? o) => o is CGRect r && Equals(r);

@@ -11,13 +11,11 @@ public sealed class DeviceIdentity
 {
     private DeviceIdentity(Guid id, string schluessel)
     {
-        Id = id;
         Schluessel = schluessel;
         // Nine digits, the same for the same GUID on every start.
         ShortId = (BitConverter.ToUInt64(SHA256.HashData(id.ToByteArray())) % 1_000_000_000).ToString("D9");
     }
 
-    public Guid Id { get; }
     public string ShortId { get; }
 
     /// <summary>Das Geheimnis, mit dem sich der Host an der Vermittlung ausweist.</summary>
