@@ -113,7 +113,7 @@ internal sealed partial class Vermittlungsdienst
                     using var nachricht = JsonDocument.Parse(ganz.ToArray());
                     await BearbeiteAsync(nachricht.RootElement);
                 }
-                // A field of another JSON kind than its handler reads makes the message as unreadable.
+                // A field of another JSON kind than its handler reads makes the message unreadable too.
                 catch (Exception fehler) when (fehler is JsonException or InvalidOperationException) { Melde("Unlesbare Nachricht der Vermittlung"); }
             }
             ganz.SetLength(0);
