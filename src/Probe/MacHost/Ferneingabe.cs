@@ -37,24 +37,22 @@ internal sealed class Ferneingabe
                     Poste(new CGEvent(null, _links ? CGEventType.LeftMouseDragged : _rechts ? CGEventType.RightMouseDragged : CGEventType.MouseMoved,
                         _zeiger, CGMouseButton.Left));
                     return;
-                case "button" when Vermittlungsdienst.Text(w, "knopf") is "links" or "rechts" && w.TryGetProperty("unten", out var u) && u.ValueKind is JsonValueKind.True or JsonValueKind.False:
-                    var unten = u.GetBoolean();
-                    if (Vermittlungsdienst.Text(w, "knopf") == "links")
+                case "button" when Vermittlungsdienst.Text(w, "knopf") is "links" or "rechts" && Schalter(w, "unten") is { } unten:
+                    var links = Vermittlungsdienst.Text(w, "knopf") == "links";
+                    if (links) _links = unten; else _rechts = unten;
+                    Poste(new CGEvent(null, (links, unten) switch
                     {
-                        _links = unten;
-                        Poste(new CGEvent(null, unten ? CGEventType.LeftMouseDown : CGEventType.LeftMouseUp, _zeiger, CGMouseButton.Left));
-                    }
-                    else
-                    {
-                        _rechts = unten;
-                        Poste(new CGEvent(null, unten ? CGEventType.RightMouseDown : CGEventType.RightMouseUp, _zeiger, CGMouseButton.Right));
-                    }
+                        (true, true) => CGEventType.LeftMouseDown,
+                        (true, false) => CGEventType.LeftMouseUp,
+                        (false, true) => CGEventType.RightMouseDown,
+                        _ => CGEventType.RightMouseUp,
+                    }, _zeiger, links ? CGMouseButton.Left : CGMouseButton.Right));
                     return;
                 case "wheel" when Zahl(w, "schritte") is { } schritte:
                     Poste(new CGEvent(null, CGScrollEventUnit.Line, (int)schritte));
                     return;
-                case "key" when Zahl(w, "code") is { } code && w.TryGetProperty("unten", out var t) && t.ValueKind is JsonValueKind.True or JsonValueKind.False:
-                    Poste(new CGEvent(null, (ushort)code, t.GetBoolean()));
+                case "key" when Zahl(w, "code") is { } code && Schalter(w, "unten") is { } gedrueckt:
+                    Poste(new CGEvent(null, (ushort)code, gedrueckt));
                     return;
                 case "char" when Vermittlungsdienst.Text(w, "text") is { } text:
                     // Each character goes as its own key press that carries it, whatever the keyboard layout.
@@ -80,4 +78,7 @@ internal sealed class Ferneingabe
 
     private static double? Zahl(JsonElement w, string name)
         => w.TryGetProperty(name, out var wert) && wert.ValueKind == JsonValueKind.Number ? wert.GetDouble() : null;
+
+    private static bool? Schalter(JsonElement w, string name)
+        => w.TryGetProperty(name, out var wert) && wert.ValueKind is JsonValueKind.True or JsonValueKind.False ? wert.GetBoolean() : null;
 }
