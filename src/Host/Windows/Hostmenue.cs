@@ -46,12 +46,13 @@ public static class Hostmenue
         // connected, which keeps a session and a share from giving the same key.
         var rechte = punkte
             .Where(p => p.Id.StartsWith(IdTrennen, StringComparison.Ordinal)).ToDictionary(p => p.Id[IdTrennen.Length..], StringComparer.Ordinal);
+        var wurzeln = punkte.Where(IstRechteWurzel).Select(p => p.Id[IdRechte.Length..]).ToHashSet(StringComparer.Ordinal);
         var ergebnis = new List<ElvaVik.Shell.Windows.Menuepunkt>(punkte.Length);
         foreach (var punkt in punkte)
         {
-            // Every entry with this prefix is dropped here, and only one whose rights root is
-            // found below reappears.
-            if (punkt.Id.StartsWith(IdTrennen, StringComparison.Ordinal))
+            // An entry with this prefix is dropped here when the rights root of its connection
+            // takes it in below; a share's entry has no root and stays where it is.
+            if (punkt.Id.StartsWith(IdTrennen, StringComparison.Ordinal) && wurzeln.Contains(punkt.Id[IdTrennen.Length..]))
             { // Die Trennung steht im Untermenü des Rechtepunkts.
                 continue;
             }

@@ -116,7 +116,7 @@ public sealed class DateiEmpfang
         {
             if (_ziel is null || _zielPfad is null || _angemeldet is null) return;
 
-            try { _ziel.Flush(); _ziel.Dispose(); }
+            try { try { _ziel.Flush(); } finally { _ziel.Dispose(); } }
             catch (Exception ex) { _melde($"Bruchstück nicht sauber geschlossen: {ex.Message}"); }
 
             // Groesse is the announced total, not what has arrived, so a resume offer is matched
@@ -283,7 +283,7 @@ public sealed class DateiEmpfang
         var name = Path.GetFileName(_zielPfad);
         try
         {
-            _ziel.Flush(); _ziel.Dispose(); _ziel = null;
+            try { _ziel.Flush(); } finally { _ziel.Dispose(); } _ziel = null;
 
             if (_empfangen != _erwartet)
             {

@@ -146,9 +146,10 @@ internal static class SchutzengelMac
         if (_angezeigt is not null || stand.Gesperrt) { if (stand != _angezeigt) AktualisiereFenster(); }
         var angezeigt = _angezeigt;
         if (angezeigt is null) return;
-        // A keyboard hold is checked against the live hardware state of Space (key code 49) on
-        // every 50 ms tick, so a missed KeyUp cannot leave the hold running.
-        if (_tastatur && !CGEventSourceKeyState(0, 49)) _halten = null;
+        // A keyboard hold is checked against the live hardware state of Space (key code 49, state 1:
+        // the HID system, without posted events) on every 50 ms tick, so a missed KeyUp cannot
+        // leave the hold running.
+        if (_tastatur && !CGEventSourceKeyState(1, 49)) _halten = null;
         // A mouse hold survives a tick only while the panel is key, the left button is still down
         // and the cursor is inside the hold button's screen rectangle.
         if (_frage?.IsKeyWindow != true || _ja is null || !_tastatur && ((NSEvent.CurrentPressedMouseButtons & 1) == 0 || !_frage.ConvertRectToScreen(_ja.ConvertRectToView(_ja.Bounds, null)).Contains(NSEvent.CurrentMouseLocation))) _halten = null;

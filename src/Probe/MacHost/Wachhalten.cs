@@ -63,9 +63,10 @@ public sealed class Wachhalten : IDisposable
 
     public void Dispose()
     {
-        // The timer is stopped first so that no new tick reports activity once the assertions are
-        // released.
-        _aktiv.Dispose();
+        // The timer is stopped first, and a tick already running is waited for, so that no tick
+        // reports activity or stores a new id once the assertions are released.
+        using (var fertig = new ManualResetEvent(false))
+            if (_aktiv.Dispose(fertig)) fertig.WaitOne();
         foreach (uint kennung in _zusicherungen)
             IOPMAssertionRelease(kennung);
         _zusicherungen.Clear();
