@@ -34,8 +34,9 @@ public class Texte
         Assert.Equal("elvavik Host 1.4.0", punkte[^1].Beschriftung);
         Assert.False(punkte[^1].Aktiviert);
         // The tray takes Bea's end into her rights and leaves Max's share at the top.
-        Assert.Equal(["rechte.b1", "trennen.b2"], Hostmenue.FuerTray(punkte).Where(p => p.Id.Contains(".b")).Select(p => p.Id));
-        Assert.Equal("trennen.b1", Hostmenue.FuerTray(punkte).Single(p => p.Id == "rechte.b1").Untermenue[^1].Id);
+        var tray = Hostmenue.FuerTray(punkte);
+        Assert.Equal(["rechte.b1", "trennen.b2"], tray.Where(p => p.Id.Contains(".b")).Select(p => p.Id));
+        Assert.Equal("trennen.b1", tray.Single(p => p.Id == "rechte.b1").Untermenue[^1].Id);
 
         var suche = Hostmenue.Baue(Zustand(true, "2.0"), Hostsprachwahl.Englisch);
         var aktualisierung = suche.Single(p => p.Id == "aktualisierung");
