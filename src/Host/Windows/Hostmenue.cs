@@ -44,7 +44,7 @@ public static class Hostmenue
 
         // ToDictionary throws on a duplicate key. Baue drops shares whose viewer is already
         // connected, which keeps a session and a share from giving the same key.
-        var rechte = punkte
+        var trennungen = punkte
             .Where(p => p.Id.StartsWith(IdTrennen, StringComparison.Ordinal)).ToDictionary(p => p.Id[IdTrennen.Length..], StringComparer.Ordinal);
         var wurzeln = punkte.Where(IstRechteWurzel).Select(p => p.Id[IdRechte.Length..]).ToHashSet(StringComparer.Ordinal);
         var ergebnis = new List<ElvaVik.Shell.Windows.Menuepunkt>(punkte.Length);
@@ -58,7 +58,7 @@ public static class Hostmenue
             }
 
             // The with expression builds a new item, so the caller's array stays unchanged.
-            if (IstRechteWurzel(punkt) && rechte.TryGetValue(punkt.Id[IdRechte.Length..], out var trennung))
+            if (IstRechteWurzel(punkt) && trennungen.TryGetValue(punkt.Id[IdRechte.Length..], out var trennung))
             {
                 // Die Trennung kommt hinter einem Trenner ans Ende des
                 // Untermenüs.

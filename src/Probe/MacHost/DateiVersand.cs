@@ -221,9 +221,9 @@ public sealed class DateiVersand
         try
         {
             // If _ende is cancelled, the delay finishes first and the result is false.
-            var gafffertig = await Task.WhenAny(warten.Task, Task.Delay(frist, _ende.Token));
+            var zuerst = await Task.WhenAny(warten.Task, Task.Delay(frist, _ende.Token));
             // True only when the awaited answer came first and was a yes.
-            return gafffertig == warten.Task && await warten.Task;
+            return zuerst == warten.Task && await warten.Task;
         }
         catch (OperationCanceledException) { return false; }
     }

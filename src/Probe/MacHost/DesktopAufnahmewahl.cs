@@ -26,10 +26,10 @@ internal sealed class DesktopAufnahmewahl
         // Each start takes a new generation. The frame callback forwards a frame only while _aktiv
         // holds that generation, so frames from a replaced or stopped capture are dropped.
         long generation = Interlocked.Increment(ref _zaehler);
-        var neu = await _starte(nummer, (bild, schluessel, seite) =>
+        var neu = await _starte(nummer, (bild, schluessel, schutzGeneration) =>
         {
             lock (_bildschloss)
-                if (_aktiv == generation) _ausgabe(bild, schluessel, seite);
+                if (_aktiv == generation) _ausgabe(bild, schluessel, schutzGeneration);
         });
         try
         {

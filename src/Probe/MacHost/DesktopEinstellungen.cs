@@ -129,10 +129,10 @@ internal sealed class DesktopEinstellungen
         string neu = pfad + "." + Guid.NewGuid().ToString("N") + ".neu";
         try
         {
-            var k = new FileStreamOptions { Mode = FileMode.CreateNew, Access = FileAccess.Write };
+            var optionen = new FileStreamOptions { Mode = FileMode.CreateNew, Access = FileAccess.Write };
             // Permissions are set when the file is created, so it is never readable by others.
-            if (!OperatingSystem.IsWindows()) k.UnixCreateMode = UnixFileMode.UserRead | UnixFileMode.UserWrite;
-            using (var f = new FileStream(neu, k))
+            if (!OperatingSystem.IsWindows()) optionen.UnixCreateMode = UnixFileMode.UserRead | UnixFileMode.UserWrite;
+            using (var f = new FileStream(neu, optionen))
                 JsonSerializer.Serialize(f, wert);
             // After a successful move the temp file no longer exists. The finally block therefore
             // removes it only after a failure.

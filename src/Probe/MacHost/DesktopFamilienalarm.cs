@@ -72,10 +72,10 @@ internal sealed partial class DesktopFamilienalarm:IAsyncDisposable{
  async Task<FamilienHostantwort?> SendeAsync(Familienalarmsitzung sitzung,bool beendet,bool neu,CancellationToken ct){
   try{
    // Without a non-empty secret no request is sent.
-   if(!_aktiv||_geheimnis() is not {Length:>0} schlüssel)return null;
+   if(!_aktiv||_geheimnis() is not {Length:>0} schluessel)return null;
    using HttpResponseMessage antwort=await _http.PostAsJsonAsync(
     "api/familie/host/"+(neu?"alarm":"stand"),new FamilienHostwunsch(
-    _host,schlüssel,sitzung.Kennung,beendet,sitzung.Verbunden),ct).ConfigureAwait(false);
+    _host,schluessel,sitzung.Kennung,beendet,sitzung.Verbunden),ct).ConfigureAwait(false);
    if(!antwort.IsSuccessStatusCode)return null;
    return await antwort.Content.ReadFromJsonAsync<FamilienHostantwort>(ct).ConfigureAwait(false);
   }catch(Exception ausnahme)when(ausnahme is HttpRequestException or OperationCanceledException

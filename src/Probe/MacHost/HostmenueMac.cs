@@ -193,12 +193,12 @@ internal sealed class HostmenueMac
     {
         // Without this, AppKit would recompute each item's enabled state and override the values
         // from the service.
-        var schild = new NSMenu { AutoEnablesItems = false };
+        var menue = new NSMenu { AutoEnablesItems = false };
         foreach (var p in punkte)
         {
             if (p.Trenner)
             {
-                schild.AddItem(NSMenuItem.SeparatorItem);
+                menue.AddItem(NSMenuItem.SeparatorItem);
                 continue;
             }
 
@@ -218,10 +218,10 @@ internal sealed class HostmenueMac
                 eintrag.Submenu = BaueMenue(p.Untermenue);
             else if (!p.Infozeile)
                 eintrag.Activated += async (_, _) => await KlickeAsync(p.Id);
-            schild.AddItem(eintrag);
+            menue.AddItem(eintrag);
         }
 
-        return schild;
+        return menue;
     }
 
     private async Task KlickeAsync(string id)

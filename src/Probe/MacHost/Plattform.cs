@@ -68,10 +68,10 @@ internal static class Plattform
     {
         var geoeffnet = await AufHauptfadenAsync(() =>
         {
-            var brett = NSWorkspace.SharedWorkspace;
-            var pfad = brett.UrlForApplication("com.apple.ActivityMonitor");
+            var arbeitsplatz = NSWorkspace.SharedWorkspace;
+            var pfad = arbeitsplatz.UrlForApplication("com.apple.ActivityMonitor");
             if (pfad == null) return false;
-            brett.OpenUrl(pfad);
+            arbeitsplatz.OpenUrl(pfad);
             return true;
         }, false);
         // Fixed grace period before checking that the app runs; a slower start reports false even
@@ -98,10 +98,10 @@ internal static class Plattform
     {
         var geoeffnet = await AufHauptfadenAsync(() =>
         {
-            var brett = NSWorkspace.SharedWorkspace;
-            var pfad = brett.UrlForApplication(kennung);
+            var arbeitsplatz = NSWorkspace.SharedWorkspace;
+            var pfad = arbeitsplatz.UrlForApplication(kennung);
             if (pfad == null) return false;
-            brett.OpenUrl(pfad);
+            arbeitsplatz.OpenUrl(pfad);
             return true;
         }, false);
         await Task.Delay(1200);

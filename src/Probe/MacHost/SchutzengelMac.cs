@@ -69,9 +69,9 @@ internal static class SchutzengelMac
         try
         {
             if (kennung.Length == 0) return;
-            using var konten = await SCShareableContent.GetShareableContentAsync(false, true);
-            var titel = konten.Windows.Where(w => BankfensterErkennung.IstBanktitel(w.Title ?? "")).Take(129).Select(w => BankfensterErkennung.Kennung(w.WindowId.ToString(), w.Title ?? "")).ToArray();
-            _dienst.Schutz.Befund(kennung, titel, complete: true, eventtap: _global is not null && _lokal is not null && Eingabe.Erlaubt(), "bankfenster");
+            using var inhalt = await SCShareableContent.GetShareableContentAsync(false, true);
+            var bankfenster = inhalt.Windows.Where(w => BankfensterErkennung.IstBanktitel(w.Title ?? "")).Take(129).Select(w => BankfensterErkennung.Kennung(w.WindowId.ToString(), w.Title ?? "")).ToArray();
+            _dienst.Schutz.Befund(kennung, bankfenster, complete: true, eventtap: _global is not null && _lokal is not null && Eingabe.Erlaubt(), "bankfenster");
         }
         catch (Exception) { _dienst.Schutz.Befund(kennung, Array.Empty<string>(), complete: false, eventtap: false, "bankfenster"); }
         finally { _poll = false; NSApplication.SharedApplication.BeginInvokeOnMainThread(AktualisiereFenster); }
@@ -89,20 +89,20 @@ internal static class SchutzengelMac
         try
         {
             var grund = new Flaeche(new CGRect(0, 0, 460, 300)); double y = 20;
-            void hoehe(string text, double groesse)
+            void Zeile(string text, double groesse)
             {
                 var feld = NSTextField.CreateWrappingLabel(text);
                 feld.Font = NSFont.SystemFontOfSize((NFloat)groesse);
-                var frame = feld.Cell?.CellSizeForBounds(new CGRect(0, 0, 420, 3000)).Height ?? 60;
+                var messung = feld.Cell?.CellSizeForBounds(new CGRect(0, 0, 420, 3000)).Height ?? 60;
                 // Height is at least 1.5 times the font size, e.g. 31.5 for 21.
-                var hoch = Math.Max(groesse * 1.5, frame);
+                var hoch = Math.Max(groesse * 1.5, messung);
                 feld.Frame = new CGRect(20, y, 420, hoch);
                 grund.AddSubview(feld); y += hoch + 14;
             }
             var namen = string.Join(", ", _dienst.AktuellerSchildstand?.Helfer.Select(h => h.Name).Take(4) ?? Enumerable.Empty<string>());
-            hoehe(Hostsprache.Text("H.Schutz.Frage", namen), 21);
-            hoehe(T(s.Bereit ? "H.Schutz.Info" : "H.Schutz.ErkennungFehlt"), 14);
-            if (!s.EscBereit) hoehe(T("H.Schutz.EscFehlt"), 13);
+            Zeile(Hostsprache.Text("H.Schutz.Frage", namen), 21);
+            Zeile(T(s.Bereit ? "H.Schutz.Info" : "H.Schutz.ErkennungFehlt"), 14);
+            if (!s.EscBereit) Zeile(T("H.Schutz.EscFehlt"), 13);
             _ja = new Halteknopf(new CGRect(20, y, 420, 44)) { Title = T("H.Schutz.Ja"), Enabled = s.Bereit };
             grund.AddSubview(_ja); y += 54;
             var nein = new NSButton(new CGRect(20, y, 420, 44)) { Title = T("H.Schild.Beenden"), BezelStyle = NSBezelStyle.Rounded };
@@ -114,9 +114,9 @@ internal static class SchutzengelMac
             grund.Frame = new CGRect(0, 0, 460, y);
             // Capped at the visible screen height minus 80 (768 if no screen), e.g. y=600 on a
             // 700-point screen gives 620, and the rest scrolls.
-            var hoehe2 = Math.Min(y, (double)(NSScreen.MainScreen?.VisibleFrame.Height ?? 768) - 80);
-            var rollbereich = new NSScrollView(new CGRect(0, 0, 460, hoehe2)) { DocumentView = grund, HasVerticalScroller = true };
-            _frage = new NSPanel(new CGRect(0, 0, 460, hoehe2), NSWindowStyle.Titled | NSWindowStyle.Closable, NSBackingStore.Buffered, false)
+            var hoehe = Math.Min(y, (double)(NSScreen.MainScreen?.VisibleFrame.Height ?? 768) - 80);
+            var rollbereich = new NSScrollView(new CGRect(0, 0, 460, hoehe)) { DocumentView = grund, HasVerticalScroller = true };
+            _frage = new NSPanel(new CGRect(0, 0, 460, hoehe), NSWindowStyle.Titled | NSWindowStyle.Closable, NSBackingStore.Buffered, false)
             {
                 Title = T("H.Schutz.Titel"), ContentView = rollbereich, Level = NSWindowLevel.ModalPanel, HidesOnDeactivate = false,
                 ReleasedWhenClosed = false,

@@ -78,7 +78,7 @@ internal sealed class SchutzengelSeiteMac
                 Title = DesktopSchutzengeltexte.Eintrag,
                 ReleasedWhenClosed = false,
                 BackgroundColor = Papier,
-                // Entscheiduing: echtes Hell, nicht dem System folgend.
+                // Entscheidung: echtes Hell, nicht dem System folgend.
                 Appearance = NSAppearance.GetAppearance(NSAppearance.NameAqua),
                 MinSize = new CGSize(400, 360),
             };
@@ -339,13 +339,13 @@ internal sealed class SchutzengelSeiteMac
         // The window only ever grows here; the 0.5 tolerance keeps rounding from triggering a
         // resize.
         if (soll <= aussen + 0.5) return;
-        var rah = _fenster.Frame;
-        var neu = _fenster.FrameRectFor(new CGRect(0, 0, rah.Width, soll));
+        var rahmen = _fenster.Frame;
+        var neu = _fenster.FrameRectFor(new CGRect(0, 0, rahmen.Width, soll));
         // Cocoa frames start at the bottom left, so the top edge is kept fixed and the window
         // grows downward, but never below the visible screen bottom.
-        var oben = rah.Y + rah.Height;
+        var oben = rahmen.Y + rahmen.Height;
         var y = Math.Max(oben - neu.Height, NSScreen.MainScreen?.VisibleFrame.Y ?? 0);
-        _fenster.SetFrame(new CGRect(rah.X, y, neu.Width, neu.Height), true);
+        _fenster.SetFrame(new CGRect(rahmen.X, y, neu.Width, neu.Height), true);
     }
 
     private NSTextField Beschriftung(string text, NSFont schrift, NSColor farbe, double breite)

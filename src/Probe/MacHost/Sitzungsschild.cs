@@ -191,9 +191,9 @@ internal static class Sitzungsschild
         double y = 45;
         if (!klein)
         {
-            var grp = new NSView(new CGRect(14, y + 4, 9, 9)) { WantsLayer = true };
-            grp.Layer.BackgroundColor = Farbe(farben.Gruen).CGColor; grp.Layer.CornerRadius = 4.5f;
-            grund.AddSubview(grp);
+            var punkt = new NSView(new CGRect(14, y + 4, 9, 9)) { WantsLayer = true };
+            punkt.Layer.BackgroundColor = Farbe(farben.Gruen).CGColor; punkt.Layer.CornerRadius = 4.5f;
+            grund.AddSubview(punkt);
             y += Absatz(T("H.Schild.Titel"), 30, y, breit - 44, 12, false, farben.Schrift) + 6;
         }
         var hinterm = y;   // das Schildbild steht beim Mehrfach-Helfer neben den Namen
@@ -210,13 +210,13 @@ internal static class Sitzungsschild
         {
             y += Absatz(T("H.Schild.Warnung"), 14, y + 4, breit - 78, 12, false, farben.Schrift) + 4;
         }
-        var sn = klein ? 24 : 40;
+        var bildgroesse = klein ? 24 : 40;
         // The icon is 24 or 40 points. y is raised so that at least the icon fits below hinterm.
-        y = Math.Max(y, hinterm + sn);
-        // The icon is centred in the helper block. For example, with hinterm 80, y 170 and sn 40,
-        // its top is 80 + (170 − 80 − 40) / 2 = 105.
-        grund.AddSubview(new Schildbild(new CGRect(breit - 54, hinterm + Math.Max(0, (y - hinterm - sn) / 2),
-            sn, sn), Farbe(farben.Gruen)));
+        y = Math.Max(y, hinterm + bildgroesse);
+        // The icon is centred in the helper block. For example, with hinterm 80, y 170 and
+        // bildgroesse 40, its top is 80 + (170 − 80 − 40) / 2 = 105.
+        grund.AddSubview(new Schildbild(new CGRect(breit - 54, hinterm + Math.Max(0, (y - hinterm - bildgroesse) / 2),
+            bildgroesse, bildgroesse), Farbe(farben.Gruen)));
         if (stand.Neustart) y += Absatz(Hostsprache.Schutztext("neustart-hinweis"), 14, y + 6, breit - 28, 12, true, farben.Gefahr) + 6;
                 if (_fehler != null) y += Absatz(_fehler, 14, y + 6, breit - 28, 12, false, farben.Gefahr) + 6;
 

@@ -209,7 +209,7 @@ public sealed class Durchsatzautomatik
     /// </summary>
     public async Task LaufeAsync(Func<Task<bool>> ruhig, CancellationToken ct)
     {
-        using var minute = new PeriodicTimer(TimeSpan.FromSeconds(1), _uhr);
+        using var takt = new PeriodicTimer(TimeSpan.FromSeconds(1), _uhr);
         CancellationTokenSource? messabbruch = null;
         Task<Durchsatzmessung?>? lauf = null;
         FileStream? arbeitszug = null;
@@ -247,13 +247,13 @@ public sealed class Durchsatzautomatik
                     // for display.
                     lauf = Task.Run(() => MissFallsFaelligAsync(false, messabbruch.Token, !frei), ct);
                 }
-                if (!await minute.WaitForNextTickAsync(ct).ConfigureAwait(false)) break;
+                if (!await takt.WaitForNextTickAsync(ct).ConfigureAwait(false)) break;
             }
         }
         catch (OperationCanceledException) when (ct.IsCancellationRequested) { }
-        catch (Exception außergewöhnlich)
+        catch (Exception ausnahme)
         {
-            Trace.WriteLine("Durchsatzautomatik beendet: " + außergewöhnlich.GetType().Name);
+            Trace.WriteLine("Durchsatzautomatik beendet: " + ausnahme.GetType().Name);
         }
         finally
         {
@@ -346,7 +346,7 @@ public sealed class Durchsatzautomatik
             var kosten = Kosten();
             return new Durchsatznetz(kennung, Kostensparsam(kosten, mobil), KostenErlauben(kosten));
         }
-        catch (Exception außergewöhnlich) when (außergewöhnlich is NetworkInformationException or InvalidOperationException)
+        catch (Exception ausnahme) when (ausnahme is NetworkInformationException or InvalidOperationException)
         {
             return new Durchsatznetz("", true, false);
         }
@@ -365,7 +365,7 @@ public sealed class Durchsatzautomatik
             ((INetworkCostManager)manager!).GetCost(out var werte, IntPtr.Zero);
             return werte;
         }
-        catch (Exception außergewöhnlich) when (außergewöhnlich is COMException or InvalidCastException or PlatformNotSupportedException)
+        catch (Exception ausnahme) when (ausnahme is COMException or InvalidCastException or PlatformNotSupportedException)
         {
             return 0;
         }
