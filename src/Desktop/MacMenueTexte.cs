@@ -118,5 +118,5 @@ public static class MacMenueTexte
     /// IndexOutOfRangeException. A null language throws ArgumentNullException.
     /// </summary>
     public static string Text(string sprache, string schluessel) =>
-        (Texte.GetValueOrDefault(sprache, Texte["en"]))[Array.IndexOf(Schluessel, schluessel)];
+        Texte.GetValueOrDefault(sprache, Texte["en"])[Array.IndexOf(Schluessel, schluessel)];
 }

@@ -45,7 +45,7 @@ public static class Akku
                 if (Text(d, "Type") != "InternalBattery") continue;
                 var aktuell = Zahl(d, "Current Capacity");
                 var maximum = Math.Max(1, Zahl(d, "Max Capacity"));
-                var prozent = (int?)Math.Clamp((int)Math.Round(aktuell * 100d / maximum), 0, 100);
+                var prozent = Math.Clamp((int)Math.Round(aktuell * 100d / maximum), 0, 100);
                 var amNetz = Text(d, "Power Source State") == "AC Power";
                 var laedt = d["Is Charging"] is NSNumber l && l.BoolValue;
                 var rest = AmNetz(d) ? null : Zahl(d, "Time to Empty") is var r && r > 0 ? r : (int?)null;

@@ -44,7 +44,6 @@ internal static class Aktualisierer
                                 // Abbild ($1), geladene Datei ($2) und App ($3) gehen als
                                 // Argumente an die Shell.
                                 var bild = "/tmp/elvavik-host-aktualisierung";
-                                var platz = pfad;
                                 var skript = string.Join("; ",
                                     "hdiutil detach \"$1\" -quiet 2>/dev/null",
                                     "hdiutil attach -nobrowse -readonly -mountpoint \"$1\" \"$2\" -quiet || exit 1",
@@ -74,7 +73,7 @@ internal static class Aktualisierer
                                 start.ArgumentList.Add("sh");
                                 start.ArgumentList.Add(bild);
                                 start.ArgumentList.Add(datei);
-                                start.ArgumentList.Add(platz);
+                                start.ArgumentList.Add(pfad);
                                 using (System.Diagnostics.Process.Start(start)) { }
                                 return;
                             }

@@ -268,7 +268,7 @@ public sealed class Aufnahme : NSObject, ISCStreamOutput, IDesktopAufnahme
         {
             if (_schwarz is null)
             {
-                _schwarz = new CVPixelBuffer((nint)Breite, (nint)Hoehe, CVPixelFormatType.CV32BGRA);
+                _schwarz = new CVPixelBuffer(Breite, Hoehe, CVPixelFormatType.CV32BGRA);
                 _schwarz.Lock(0);
                 try
                 {

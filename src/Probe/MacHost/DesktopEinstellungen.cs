@@ -44,7 +44,7 @@ internal sealed class DesktopEinstellungen
                 {
                     // A missing file gives null and is skipped. A file larger than 64 KiB, or one
                     // whose root is not an object, throws and leads to the fallback.
-                    var abschnitt = (Lies(quelle))?["ElvaVik"];
+                    var abschnitt = Lies(quelle)?["ElvaVik"];
                     if (abschnitt != null)
                         stand = stand with {
                             RequirePin = abschnitt["RequirePin"]?.GetValue<bool>() ?? stand.RequirePin,

@@ -32,7 +32,7 @@ internal sealed partial class DesktopFamilienalarm:IAsyncDisposable{
   _beobachter=beobachten?BeobachteAsync():Task.CompletedTask;
  }
  internal static string[] Konten(IEnumerable<string> konten)=>konten
-  .Where(k=>!string.IsNullOrWhiteSpace(k)).Select(k=>k).Distinct(StringComparer.Ordinal).Take(16).ToArray();
+  .Where(k=>!string.IsNullOrWhiteSpace(k)).Distinct(StringComparer.Ordinal).Take(16).ToArray();
  internal static string Mailstand(string? stand)=>
   stand=="gesendet"||stand=="teilweise"?stand:"fehler";
  internal async Task<string> MeldeAsync(Familienalarmsitzung sitzung,bool beendet){

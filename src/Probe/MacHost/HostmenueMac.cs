@@ -465,7 +465,7 @@ internal sealed class HostmenueMac
         // Hostmenue.Rechtefelder and matches the DesktopRechte argument order. Each change sends
         // the full choice at once.
         rechte = new[] { a.Rechte.Eingabe, a.Rechte.System, a.Rechte.Zwischenablage, a.Rechte.Dateien }
-            .Select((an, i) => s.Haken(T(ElvaVik.Host.Windows.Hostmenue.Rechtefelder[i].Item2), an, () => _ = FreigebenAsync())).ToArray();
+            .Select((an, i) => s.Haken(T(Hostmenue.Rechtefelder[i].Schluessel), an, () => _ = FreigebenAsync())).ToArray();
         // A guest without a PIN gets two buttons: admit, and admit with a PIN.
         if (a.Fremd && a.Pin.Length == 0)
         {

@@ -59,7 +59,7 @@ internal static class Plattform
         // Passing this count as bekannt to AblagePruefenAsync keeps this write from being read
         // back as a new change.
         return (long)brett.ChangeCount;
-    }, (long?)null);
+    }, null);
 
     /// <summary>
     /// Die Aktivitätsanzeige ist der nächste Nachbar der Taskverwaltung unter macOS. Sie wird über ihre Bundle-Kennung geöffnet.

@@ -366,11 +366,10 @@ internal sealed class SchutzengelSeiteMac
 
     private void BestaetigenEntfernen(FamilienHostkontakt kontakt)
     {
-        var kopf = new NSAlert();
-        kopf.MessageText = (kontakt.Name.Length > 0 ? kontakt.Name + " · " : "") + kontakt.Email;
-        kopf.InformativeText = E("EntfernenFrage");
-        kopf.AlertStyle = NSAlertStyle.Warning;
-        using var alert = kopf;
+        using var alert = new NSAlert();
+        alert.MessageText = (kontakt.Name.Length > 0 ? kontakt.Name + " · " : "") + kontakt.Email;
+        alert.InformativeText = E("EntfernenFrage");
+        alert.AlertStyle = NSAlertStyle.Warning;
         alert.AddButton(F("abbrechen"));
         alert.AddButton(E("Entfernen"));
         // The alert's first added button returns 1000 and the second 1001, so only "Entfernen"

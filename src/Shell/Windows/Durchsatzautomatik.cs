@@ -340,7 +340,7 @@ public sealed class Durchsatzautomatik
             // neuer DNS-Server zum vorhandenen Router ist kein neues Netz.
             var roh = string.Join("|", netze.Select(n => n.Id + ":" +
                 string.Join(",", n.GetIPProperties().GatewayAddresses.Select(g => g.Address.ToString())) + ":" +
-                string.Join(",", n.GetIPProperties().UnicastAddresses.Select(a => ((IPAddressInformation)a).Address.ToString()).Order(StringComparer.Ordinal))));
+                string.Join(",", n.GetIPProperties().UnicastAddresses.Select(a => a.Address.ToString()).Order(StringComparer.Ordinal))));
             // Die Netzkennung ist nur ein lokaler Digest.
             string kennung = Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(roh)));
             var kosten = Kosten();
