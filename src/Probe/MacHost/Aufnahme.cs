@@ -269,7 +269,7 @@ public sealed class Aufnahme : NSObject, ISCStreamOutput, IDesktopAufnahme
             if (_schwarz is null)
             {
                 _schwarz = new CVPixelBuffer(Breite, Hoehe, CVPixelFormatType.CV32BGRA);
-                _schwarz.Lock(0);
+                _schwarz.Lock(CVPixelBufferLock.None);
                 try
                 {
                     // One black row of BytesPerRow bytes is copied into each row at y ×
@@ -281,7 +281,7 @@ public sealed class Aufnahme : NSObject, ISCStreamOutput, IDesktopAufnahme
                         System.Runtime.InteropServices.Marshal.Copy(zeile, 0, _schwarz.BaseAddress + y * zeile.Length, zeile.Length);
                     }
                 }
-                finally { _schwarz.Unlock(0); }
+                finally { _schwarz.Unlock(CVPixelBufferLock.None); }
             }
             bild = _schwarz;
         }

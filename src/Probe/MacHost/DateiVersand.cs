@@ -199,7 +199,7 @@ public sealed class DateiVersand
                     if (_bestaetigung is { } b && !await WarteAsync(b, Antwortfrist) && !_abgelehnt)
                         return; // Erhaltsmeldung fehlt und keine Ablehnung kam
                     // One full window: 16 × 12 KiB = 196608 bytes.
-                    takt.Quittiert(192 * 1024);
+                    takt.Quittiert(StueckBytes * BestaetigungsFenster);
                 }
             }
         }

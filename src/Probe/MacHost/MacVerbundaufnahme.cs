@@ -124,9 +124,9 @@ internal sealed class MacVerbundaufnahme : IDesktopAufnahme
                 if (_schwarz is null)
                 {
                     _schwarz = new CVPixelBuffer(Breite, Hoehe, CVPixelFormatType.CV32BGRA);
-                    _schwarz.Lock(0);
+                    _schwarz.Lock(CVPixelBufferLock.None);
                     try { DesktopBildschutz.SchwaerzeBgra(new Span<byte>((void*)_schwarz.BaseAddress, (int)(_schwarz.BytesPerRow * Hoehe))); }
-                    finally { _schwarz.Unlock(0); }
+                    finally { _schwarz.Unlock(CVPixelBufferLock.None); }
                 }
                 bild = _schwarz;
             }
@@ -143,8 +143,8 @@ internal sealed class MacVerbundaufnahme : IDesktopAufnahme
             if (_gestoppt) return;
             var breite = Math.Min((int)bild.Width, Breite - links) * 4;
             // A pixel buffer has its base address only while it is locked.
-            bild.Lock(0);
-            _bild.Lock(0);
+            bild.Lock(CVPixelBufferLock.None);
+            _bild.Lock(CVPixelBufferLock.None);
             try
             {
                 for (var zeile = 0; zeile < Math.Min((int)bild.Height, Hoehe - oben); zeile++)
@@ -153,8 +153,8 @@ internal sealed class MacVerbundaufnahme : IDesktopAufnahme
             }
             finally
             {
-                _bild.Unlock(0);
-                bild.Unlock(0);
+                _bild.Unlock(CVPixelBufferLock.None);
+                bild.Unlock(CVPixelBufferLock.None);
             }
             _neu = true;
         }

@@ -43,7 +43,7 @@ internal static class SchutzengelMac
         using var cg = e.GetCGEventObject();
         // Events with no CGEvent count as non-local, as do events whose source user data carries
         // this exact tag, so tagged remote input never starts a hold or ends the session.
-        return cg is not null && cg.GetLongValueField(CGEventField.EventSourceUserData) != 86_042_526_962_255L;
+        return cg is not null && cg.GetLongValueField(CGEventField.EventSourceUserData) != Ferneingabe.Kennung;
     }
     private static void Taste(NSEvent e)
     {

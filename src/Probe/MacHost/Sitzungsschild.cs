@@ -178,7 +178,7 @@ internal static class Sitzungsschild
             // Only an event whose source user data equals exactly this tag is refused. A local
             // click, a missing current event or any other value still shrinks the shield, and
             // growing it back is never blocked.
-            if (!klein && ereignis?.GetLongValueField(CoreGraphics.CGEventField.EventSourceUserData) == 0x4E415641524F)
+            if (!klein && ereignis?.GetLongValueField(CoreGraphics.CGEventField.EventSourceUserData) == Ferneingabe.Kennung)
             {
                 umschalten.ToolTip = T("H.Schild.NurVorOrt");
                 return;
