@@ -53,7 +53,7 @@ app.Map("/api/host", async (HttpContext k, string geraet, string schluessel) =>
         }
         var nachricht = JsonNode.Parse(text!)!.AsObject();
         var an = (string?)nachricht["an"];
-        var ziele = an is null ? host.Betrachter.Values.ToArray() : host.Betrachter.TryGetValue(an, out var b1) ? [b1] : [];
+        var ziele = an is null ? host.Betrachter.Values.ToArray() : host.Betrachter.TryGetValue(an, out var einer) ? [einer] : [];
         foreach (var b in ziele)
         {
             await b.SendeAsync(text!);
